@@ -1,0 +1,60 @@
+#region << プログラム用Usingディレクティブ
+using System.Collections.Generic;
+using System.Windows.Controls;
+using Microsoft.Win32;
+using System.IO.Compression;
+using XMLEditor;
+
+using Util;
+using Zip = SevenZip;
+#endregion
+
+namespace OptiOpenXML.OXMLFile.Theme
+{
+	/// <summary>
+	/// テーマファイルを管理するクラスです。
+	/// </summary>
+	internal class ThemeFile : XmlRelsFile
+	{
+		#region << コンストラクタ >>
+		/// <summary>
+		/// コンストラクタです。
+		/// </summary>
+		public ThemeFile(OpenXMLFile oXmlFile, string xmlFileName, string relsFileName) :
+						base(oXmlFile, xmlFileName, relsFileName) { }
+		#endregion
+
+		/// <summary>
+		/// Pictures in a theme come from blip fills and from picture bullets; both are recognised
+		/// by the r:embed attribute on the blip.
+		/// </summary>
+		protected override DocumentEditor ParseXmlFile(string filename, List<OXMLPicture> pictures, List<OLEObject> objects)
+		{
+			DocumentEditor editor = new DocumentEditor(filename);
+			editor.Parse();
+
+			editor.ForEachElement(delegate(IElement elem)
+			{
+				//図
+				if (elem.ElementEquals("blipFill", SchemasDrawingMl))
+				{
+					IElement blip = elem.First("blip", SchemasDrawingMl);
+					if (blip?.GetAttribute("embed", ScOfficeRelationship) != null) {
+						// The picture is registered on the blipFill's parent, not on the blip
+						// itself.
+						pictures.Add(new ShapeBackgroundPicture(this, elem.Parent));
+					}
+				}
+				//箇条書きの画像
+				else if (elem.ElementEquals("buBlip", SchemasDrawingMl))
+				{
+					IElement blip = elem.First("blip", SchemasDrawingMl);
+					if (blip != null && blip.GetAttribute("embed", ScOfficeRelationship) != null) {
+						pictures.Add(new DrawingPicture(this, blip));
+					}
+				}
+			});
+			return editor;
+		}
+	}
+}
