@@ -27,4 +27,19 @@ namespace OptiOpenXML
         /// </summary>
         public OptiNoSupportOfficeFileExcption(Exception innerException) : base(null, innerException) { }
     }
+
+    /// <summary>
+    /// A command-line tool that failed; keeps its exit code and error output.
+    /// </summary>
+    class OptiProcessException : OptiException
+    {
+        public OptiProcessException(string message, Tools.BackgroundProcess process) : base(message)
+        {
+            ExitCode = process.ExitCode;
+            StdErrorText = process.StdErrorText;
+        }
+
+        public int ExitCode { get; private set; }
+        public string StdErrorText { get; private set; }
+    }
 }

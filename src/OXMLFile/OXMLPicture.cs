@@ -1,4 +1,5 @@
 using System;
+using XMLEditor;
 
 namespace OptiOpenXML.OXMLFile {
   /// <summary>
@@ -91,10 +92,10 @@ namespace OptiOpenXML.OXMLFile {
       }
 
       return new OXMLRect {
-        left = rectNode.GetAttributeLong ("l"),
-        top = rectNode.GetAttributeLong ("t"),
-        right = rectNode.GetAttributeLong ("r"),
-        bottom = rectNode.GetAttributeLong ("b"),
+        left = rectNode.GetAttributeLong ("l", 0),
+        top = rectNode.GetAttributeLong ("t", 0),
+        right = rectNode.GetAttributeLong ("r", 0),
+        bottom = rectNode.GetAttributeLong ("b", 0),
       };
     }
     /// <summary>

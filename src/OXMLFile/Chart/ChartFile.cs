@@ -1,7 +1,4 @@
-using OptiOpenXML.Common;
-using OptiOpenXML.MyUtils;
-using OptiOpenXML.Util;
-using OptiOpenXML.XMLEditor;
+using XMLEditor;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using System.IO.Compression;
 using XMLEditor;
 
-using Util;
 
 #endregion
 
@@ -21,7 +20,7 @@ namespace OptiOpenXML.OXMLFile.Pptx
 
 		public override string rId
 		{
-			get { return oleObject.GetAttribute("id", ScOfficeRelationship); }
+			get { return oleObject.GetAttribute("id", OXMLConst.NS_RELATIONSHIPS); }
 		}
 
 		public override string ProgId
@@ -40,13 +39,13 @@ namespace OptiOpenXML.OXMLFile.Pptx
 		{
 			// Assumes the object sits inside a graphicFrame; otherwise the First call is made on
 			// null.
-			IElement graphicFrame = oleObject.FindAnancestor("graphicFrame", SchemasPresentationMl);
+			IElement graphicFrame = oleObject.FindAnancestor("graphicFrame", OXMLConst.NS_PRESENTATION);
 			string oleObjectSpId = graphicFrame
-				.First("nvGraphicFramePr", SchemasPresentationMl)
-				?.First("cNvPr", SchemasPresentationMl)
+				.First("nvGraphicFramePr", OXMLConst.NS_PRESENTATION)
+				?.First("cNvPr", OXMLConst.NS_PRESENTATION)
 				?.GetAttribute("id");
 			string targetSpId = oleObject.GetAttribute("spid");
-			foreach (IElement ele in oleObject.Document.GetElementsByName("spTgt", SchemasPresentationMl))
+			foreach (IElement ele in oleObject.Document.GetElementsByName("spTgt", OXMLConst.NS_PRESENTATION))
 			{
 				if (ele.GetAttribute("spid") == oleObjectSpId)
 				{

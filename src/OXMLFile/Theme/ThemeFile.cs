@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using System.IO.Compression;
 using XMLEditor;
 
-using Util;
 using Zip = SevenZip;
 #endregion
 
@@ -36,20 +35,20 @@ namespace OptiOpenXML.OXMLFile.Theme
 			editor.ForEachElement(delegate(IElement elem)
 			{
 				//図
-				if (elem.ElementEquals("blipFill", SchemasDrawingMl))
+				if (elem.ElementEquals("blipFill", OXMLConst.NS_DRAWING_MAIN))
 				{
-					IElement blip = elem.First("blip", SchemasDrawingMl);
-					if (blip?.GetAttribute("embed", ScOfficeRelationship) != null) {
+					IElement blip = elem.First("blip", OXMLConst.NS_DRAWING_MAIN);
+					if (blip?.GetAttribute("embed", OXMLConst.NS_RELATIONSHIPS) != null) {
 						// The picture is registered on the blipFill's parent, not on the blip
 						// itself.
 						pictures.Add(new ShapeBackgroundPicture(this, elem.Parent));
 					}
 				}
 				//箇条書きの画像
-				else if (elem.ElementEquals("buBlip", SchemasDrawingMl))
+				else if (elem.ElementEquals("buBlip", OXMLConst.NS_DRAWING_MAIN))
 				{
-					IElement blip = elem.First("blip", SchemasDrawingMl);
-					if (blip != null && blip.GetAttribute("embed", ScOfficeRelationship) != null) {
+					IElement blip = elem.First("blip", OXMLConst.NS_DRAWING_MAIN);
+					if (blip != null && blip.GetAttribute("embed", OXMLConst.NS_RELATIONSHIPS) != null) {
 						pictures.Add(new DrawingPicture(this, blip));
 					}
 				}

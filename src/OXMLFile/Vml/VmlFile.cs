@@ -6,7 +6,6 @@ using Microsoft.Win32;
 using System.IO.Compression;
 using XMLEditor;
 
-using Util;
 using Zip = SevenZip;
 #endregion
 
@@ -50,17 +49,17 @@ namespace OptiOpenXML.OXMLFile.Vml
 
 			editor.ForEachElement(delegate (IElement elem)
 			{
-				if (elem.ElementEquals("imagedata", SchemasMicrosoftComVml))
+				if (elem.ElementEquals("imagedata", OXMLConst.NS_VML))
 				{
 					// Only imagedata and fill elements that carry an o:relid point at an image
 					// part.
-					if (elem.GetAttribute("relid", ScOfficeOffice) != null) {
+					if (elem.GetAttribute("relid", OXMLConst.NS_MS_OFFICE) != null) {
 						pictures.Add(new VmlImageDataPicture(this, elem));
 					}
 				}
-				else if (elem.ElementEquals("fill", SchemasMicrosoftComVml))
+				else if (elem.ElementEquals("fill", OXMLConst.NS_VML))
 				{
-					if (elem.GetAttribute("relid", ScOfficeOffice) != null) {
+					if (elem.GetAttribute("relid", OXMLConst.NS_MS_OFFICE) != null) {
 						pictures.Add(new VmlFillPicture(this, elem));
 					}
 				}

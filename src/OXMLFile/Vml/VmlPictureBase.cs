@@ -8,9 +8,7 @@ using Microsoft.Win32;
 using System.IO.Compression;
 using XMLEditor;
 
-using Util;
 using Zip = SevenZip;
-using FileUtil;
 #endregion
 
 namespace OptiOpenXML.OXMLFile.Vml
@@ -28,7 +26,7 @@ namespace OptiOpenXML.OXMLFile.Vml
 			// each group's coordinate system.
 			for (IElement ele = node.Parent; ele != null; ele = ele.Parent)
 			{
-				if (ele.ElementEquals("group", SchemasMicrosoftComVml))
+				if (ele.ElementEquals("group", OXMLConst.NS_VML))
 				{
 					groupList.Add(ele);
 				}
@@ -41,7 +39,7 @@ namespace OptiOpenXML.OXMLFile.Vml
 
 		public override string rId
 		{
-			get { return node.GetAttribute("relid", ScOfficeOffice); }
+			get { return node.GetAttribute("relid", OXMLConst.NS_MS_OFFICE); }
 		}
 		public override string LinkId => null;
 

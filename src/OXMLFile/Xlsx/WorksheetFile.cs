@@ -25,18 +25,18 @@ namespace OptiOpenXML.OXMLFile.Xlsx
         /// </summary>
         protected override DocumentEditor ParseXmlFile(string filename, List<OXMLPicture> pictures, List<OLEObject> objects)
         {
-            var edit = new DocumentEditor(filename, new CustomOption("sheetData", P_SML_X, CreateSheetDataElement));
+            var edit = new DocumentEditor(filename, new CustomOption("sheetData", OXMLConst.NS_SPREADSHEET, CreateSheetDataElement));
             edit.Parse();
 
             edit.ForEachElement(elem =>
             {
-                if (elem.ElementEquals("picture", P_SML_X))
+                if (elem.ElementEquals("picture", OXMLConst.NS_SPREADSHEET))
                 {
                     pictures.Add(new RIdPicture(this, elem));
                 }
-                else if (elem.ElementEquals("oleObject", P_SML_X))
+                else if (elem.ElementEquals("oleObject", OXMLConst.NS_SPREADSHEET))
                 {
-                    var id = elem.GetAttribute("id", P_DOC_R);
+                    var id = elem.GetAttribute("id", OXMLConst.NS_RELATIONSHIPS);
                     if (id != null)
                         objects.Add(new XlsxOLEObject(this, elem));
                 }
@@ -92,8 +92,8 @@ namespace OptiOpenXML.OXMLFile.Xlsx
 
                 using(var w = xml.OpenWriter())
                 {
-                    short colName = w.RegisterName("c", P_SML_X);
-                    short rowName = w.RegisterName("row", P_SML_X);
+                    short colName = w.RegisterName("c", OXMLConst.NS_SPREADSHEET);
+                    short rowName = w.RegisterName("row", OXMLConst.NS_SPREADSHEET);
                     // NameTable.Add returns atomized strings. This lets the attribute checks below
                     // compare names by reference instead of by content.
                     string spans = r.NameTable.Add("spans");
@@ -226,9 +226,9 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                 DebugUtils.Measuring();
                 WriteStartElementAndAttributes(w);
 
-                int rowNameIdx = xml.GetNameIndex("row", P_SML_X);
-                int colNameIdx = xml.GetNameIndex("c", P_SML_X);
-                int fNameIdx = xml.GetNameIndex("f", P_SML_X);
+                int rowNameIdx = xml.GetNameIndex("row", OXMLConst.NS_SPREADSHEET);
+                int colNameIdx = xml.GetNameIndex("c", OXMLConst.NS_SPREADSHEET);
+                int fNameIdx = xml.GetNameIndex("f", OXMLConst.NS_SPREADSHEET);
                 int rAttrIdx = xml.GetNameIndex("r", "");
                 int tAttrIdx = xml.GetNameIndex("t", "");
                 int siAttrIdx = xml.GetNameIndex("si", "");
@@ -653,7 +653,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
         }
 
         public static bool IsOptimizeWorksheetOption(OptiOptions options) { 
-            ExcelOptions excel = options.excel;
+            ExcelParam excel = options.excel;
             return excel.clearActiveCell || excel.removeBlankCellAtEnd || excel.optimizeFormula || excel.removeFormula || excel.removePrinterSettings;
         }
 
@@ -667,12 +667,12 @@ namespace OptiOpenXML.OXMLFile.Xlsx
         {
             DebugUtils.Measuring();
 
-            ExcelOptions excel = options.excel;
+            ExcelParam excel = options.excel;
 
             if (excel.clearActiveCell)
             {
-                var sheetView = xmlEditor.GetFirstElementByName("sheetViews", P_SML_X);
-                var sels = sheetView?.FindDescendants("selection", P_SML_X);
+                var sheetView = xmlEditor.GetFirstElementByName("sheetViews", OXMLConst.NS_SPREADSHEET);
+                var sels = sheetView?.FindDescendants("selection", OXMLConst.NS_SPREADSHEET);
                 if (sels != null)
                 {
                     foreach (var sel in sels)
@@ -689,13 +689,13 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                 // date.
                 this.isXmlEdit = true;
 
-                var ele2 = xmlEditor.GetFirstElementByName("dimension", P_SML_X);
+                var ele2 = xmlEditor.GetFirstElementByName("dimension", OXMLConst.NS_SPREADSHEET);
                 if (ele2 != null)
                 {
                     ele2.IsRemove = true;
                 }
 
-                IElement ele = xmlEditor.GetFirstElementByName("sheetData", P_SML_X);
+                IElement ele = xmlEditor.GetFirstElementByName("sheetData", OXMLConst.NS_SPREADSHEET);
                 if (ele != null)
                 {
                     var sheetData = (SheetDataElement)ele;
@@ -708,7 +708,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
             {
                 this.isXmlEdit = true;
 
-                IElement ele = xmlEditor.GetFirstElementByName("sheetData", P_SML_X);
+                IElement ele = xmlEditor.GetFirstElementByName("sheetData", OXMLConst.NS_SPREADSHEET);
                 if (ele != null)
                 {
                     var sheetData = (SheetDataElement)ele;
@@ -719,18 +719,19 @@ namespace OptiOpenXML.OXMLFile.Xlsx
 
             if (excel.removePrinterSettings)
             {
-                // Clears the r:id of pageSetup and deletes the part it points to. That target is
-                // resolved relative to the folder of the sheet XML.
-                var ele = xmlEditor.GetFirstElementByName("pageSetup", P_SML_X);
+                // Clears the r:id of pageSetup, deletes the part it points to and removes the
+                // relationship. That target is resolved relative to the folder of the sheet XML.
+                var ele = xmlEditor.GetFirstElementByName("pageSetup", OXMLConst.NS_SPREADSHEET);
                 if (ele != null)
                 {
-                    var relId = ele.GetAttribute("id", P_DOC_R);
+                    var relId = ele.GetAttribute("id", OXMLConst.NS_RELATIONSHIPS);
                     if (relId != null)
                     {
                         this.isXmlEdit = true;
-                        ele.SetAttribute("id", P_DOC_R, null);
+                        ele.SetAttribute("id", OXMLConst.NS_RELATIONSHIPS, null);
                         var r = Relationships[relId];
                         oXmlFile.RemoveInternalFile(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(xmlFileName), r.Target));
+                        r.Remove();
                     }
                 }
             }
@@ -800,7 +801,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
             this.oleObject = oleObject;
         }
 
-        public override string rId => oleObject.GetAttribute("id", P_DOC_R);
+        public override string rId => oleObject.GetAttribute("id", OXMLConst.NS_RELATIONSHIPS);
         public override string ProgId => oleObject.GetAttribute("progId");
         public override bool IsRemoved => oleObject.IsRemoveNested;
 

@@ -12,8 +12,6 @@ using System.IO.Compression;
 using XMLEditor;
 using Zip = SevenZip;
 
-using FileUtil;
-using Util;
 #endregion
 
 namespace OptiOpenXML.OXMLFile.Xlsx
