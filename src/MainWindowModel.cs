@@ -505,13 +505,14 @@ namespace OptiOpenXML
 
                 //ファイルを最適化する
                 OptimizeResult result;
-                // A false result stops the remaining files. In that case isCancel stays false, so
-                // NotifyComplete is raised.
+                // A false result stops the remaining files. A cancel that landed inside the file is
+                // reported as a cancel, any other failure as completion.
                 bool res = file.Optimize(isEnded, opt, callback, popt, out result);
 
                 //結果を返す
                 if (!res)
                 {
+                    isCancel = cts.IsCancellationRequested;
                     break;
                 }
                 results.Add(result);
@@ -606,10 +607,11 @@ namespace OptiOpenXML
             foreach (var file in files)
             {
                 // Duplicates are found by a case-insensitive comparison of the path text with
-                // already loaded files. Different spellings of the same path are not matched.
+                // already loaded files and those opened earlier in this call. Different spellings
+                // of the same path are not matched.
                 String fPath = file.ToLowerInvariant();
                 bool isOpened = false;
-                foreach (var opened in loadedFiles)
+                foreach (var opened in loadedFiles.Concat(addFilesList))
                 {
                     if (fPath == opened.OrgFilePath.ToLowerInvariant())
                     {
@@ -659,6 +661,11 @@ namespace OptiOpenXML
                     callback.L2.AttachSubProgress("LoadToMemory", loadProg);
                     oxf.LoadToMemory(maxThreads, loadProg);
                     processedFileCount++;
+
+                    // Only a loaded file is added. The add goes through the dispatcher because
+                    // LoadedFiles is bound to the UI and its handler sets DisplayFile.
+                    DispatcherInvoker.Invoke(() => loadedFiles.Add(oxf));
+                    continue;
                 }
                 catch (OptiFileNotFoundException fex)
                 {
@@ -692,9 +699,8 @@ namespace OptiOpenXML
                     callback.NotifyError(string.Format("{0} の読み込みに失敗しました。", oxf.OrgFilePath));
                 }
 
-                // The file is added even when loading threw. The add goes through the dispatcher
-                // because LoadedFiles is bound to the UI and its handler sets DisplayFile.
-                DispatcherInvoker.Invoke(() => loadedFiles.Add(oxf));
+                // A file whose load failed is released and not added.
+                oxf.Dispose();
             }
 
             lock (this)
