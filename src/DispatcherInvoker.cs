@@ -14,8 +14,7 @@ namespace OptiOpenXML
         /// <summary>Runs the action and waits for it.</summary>
         public static void Invoke(Action action)
         {
-            var dispatcher = Dispatcher;
-            if (dispatcher == null || dispatcher.CheckAccess())
+            if (RunsAtOnce(out var dispatcher))
             {
                 action();
             }
@@ -28,8 +27,7 @@ namespace OptiOpenXML
         /// <summary>Queues the action without waiting.</summary>
         public static void BeginInvoke(Action action)
         {
-            var dispatcher = Dispatcher;
-            if (dispatcher == null || dispatcher.CheckAccess())
+            if (RunsAtOnce(out var dispatcher))
             {
                 action();
             }
@@ -37,6 +35,12 @@ namespace OptiOpenXML
             {
                 dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
             }
+        }
+
+        private static bool RunsAtOnce(out Dispatcher dispatcher)
+        {
+            dispatcher = Dispatcher;
+            return dispatcher == null || dispatcher.CheckAccess();
         }
     }
 }

@@ -1,38 +1,20 @@
-using System.Xml;
-
 namespace XMLEditor
 {
     /// <summary>
-    /// ルート要素
+    /// ルート要素。親を持たず、書き出すときにドキュメントの全ての名前空間を宣言する
     /// </summary>
-    internal class RootElement : AbstractChildrenElement
+    internal class RootElement : ElementNode
     {
         private readonly DocumentEditor document;
 
         public RootElement(DocumentEditor document)
+            : base(null)
         {
             this.document = document;
         }
 
         public override DocumentEditor Document => document;
 
-        public override IElement Parent => null;
-
-        public override bool IsRemove { get; set; }
-
         public override bool IsRemoveNested => IsRemove;
-
-        /// <summary>
-        /// 開始タグ、ドキュメントの全ての名前空間、子ノード、終了タグを書き出す
-        /// </summary>
-        public override void Write(XmlWriter w)
-        {
-            if (IsRemove)
-                return;
-            WriteStartElementAndAttributes(w);
-            foreach (INode node in children)
-                node.Write(w);
-            w.WriteEndElement();
-        }
     }
 }

@@ -38,13 +38,11 @@ namespace SevenZip
 
     public class FileNameEventArgs : EventArgs
     {
-        public FileNameEventArgs(string fileName, byte percentDone)
+        public FileNameEventArgs(byte percentDone)
         {
-            FileName = fileName;
             PercentDone = percentDone;
         }
 
-        public string FileName { get; private set; }
         public byte PercentDone { get; private set; }
     }
 
@@ -119,7 +117,7 @@ namespace SevenZip
                 {
                     for (int i = 0; i < files.Length; i++)
                     {
-                        FileCompressionStarted?.Invoke(this, new FileNameEventArgs(files[i], (byte)(i * 100 / files.Length)));
+                        FileCompressionStarted?.Invoke(this, new FileNameEventArgs((byte)(i * 100 / files.Length)));
                         archive.CreateEntryFromFile(files[i], entryNames[i], level);
                     }
                 }
@@ -139,7 +137,7 @@ namespace SevenZip
             {
                 for (int i = 0; i < files.Length; i++)
                 {
-                    FileCompressionStarted?.Invoke(this, new FileNameEventArgs(files[i], (byte)(i * 100 / files.Length)));
+                    FileCompressionStarted?.Invoke(this, new FileNameEventArgs((byte)(i * 100 / files.Length)));
                     byte[] data = File.ReadAllBytes(files[i]);
                     byte[] name = Encoding.UTF8.GetBytes(entryNames[i]);
                     uint crc = Crc32(data);
