@@ -28,12 +28,13 @@ namespace OptiOpenXML.Tests
         private static readonly string root = Path.Combine(Path.GetTempPath(), "OptiOpenXML.Tests", Guid.NewGuid().ToString("N"));
 
         /// <summary>
-        /// The program's temporary folder, set as the start sets it.
+        /// The program's temporary folder, set as the start sets it, and removed when the tests end.
         /// </summary>
         static Packages()
         {
             Directory.CreateDirectory(root);
             OpenXMLFile.Initialize(root);
+            AppDomain.CurrentDomain.ProcessExit += (sender, e) => Directory.Delete(root, true);
         }
 
         public static string NewFolder()
