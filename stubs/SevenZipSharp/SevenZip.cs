@@ -130,7 +130,6 @@ namespace SevenZip
         /// </summary>
         private void WriteStored(string archiveName, string[] files, string[] entryNames)
         {
-            const ushort version = 20, utf8Flag = 0x0800, dosDate = 0x21;
             var central = new MemoryStream();
             var centralWriter = new BinaryWriter(central);
             using (var output = new BinaryWriter(File.Create(archiveName)))
@@ -142,31 +141,16 @@ namespace SevenZip
                     byte[] name = Encoding.UTF8.GetBytes(entryNames[i]);
                     uint crc = Crc32(data);
                     uint offset = (uint)output.BaseStream.Position;
+
                     output.Write(0x04034b50u);
-                    output.Write(version);
-                    output.Write(utf8Flag);
-                    output.Write((ushort)0);
-                    output.Write((ushort)0);
-                    output.Write(dosDate);
-                    output.Write(crc);
-                    output.Write((uint)data.Length);
-                    output.Write((uint)data.Length);
-                    output.Write((ushort)name.Length);
+                    WriteEntryFields(output, crc, data.Length, name.Length);
                     output.Write((ushort)0);
                     output.Write(name);
                     output.Write(data);
 
                     centralWriter.Write(0x02014b50u);
-                    centralWriter.Write(version);
-                    centralWriter.Write(version);
-                    centralWriter.Write(utf8Flag);
-                    centralWriter.Write((ushort)0);
-                    centralWriter.Write((ushort)0);
-                    centralWriter.Write(dosDate);
-                    centralWriter.Write(crc);
-                    centralWriter.Write((uint)data.Length);
-                    centralWriter.Write((uint)data.Length);
-                    centralWriter.Write((ushort)name.Length);
+                    centralWriter.Write((ushort)20);
+                    WriteEntryFields(centralWriter, crc, data.Length, name.Length);
                     centralWriter.Write(new byte[12]);
                     centralWriter.Write(offset);
                     centralWriter.Write(name);
@@ -181,6 +165,23 @@ namespace SevenZip
                 output.Write(centralOffset);
                 output.Write((ushort)0);
             }
+        }
+
+        /// <summary>
+        /// The fields that the local header and the central directory share: version 2.0, UTF-8
+        /// names, method 0 (stored), 1980-01-01 00:00, CRC, sizes and the name's length.
+        /// </summary>
+        private static void WriteEntryFields(BinaryWriter writer, uint crc, int size, int nameLength)
+        {
+            writer.Write((ushort)20);
+            writer.Write((ushort)0x0800);
+            writer.Write((ushort)0);
+            writer.Write((ushort)0);
+            writer.Write((ushort)0x21);
+            writer.Write(crc);
+            writer.Write((uint)size);
+            writer.Write((uint)size);
+            writer.Write((ushort)nameLength);
         }
 
         private static uint Crc32(byte[] data)

@@ -8,6 +8,7 @@ using System.Xml.Linq;
 using System.Xml.Serialization;
 using OptiOpenXML.OXMLFile;
 using Xunit;
+using static OptiOpenXML.OXMLFile.OXMLConst;
 
 namespace OptiOpenXML.Tests
 {
@@ -139,10 +140,10 @@ namespace OptiOpenXML.Tests
             Assert.Equal(docParts.Keys.OrderBy(k => k), docOut.Keys.OrderBy(k => k));
             Assert.Equal(bookParts.Keys.OrderBy(k => k), bookOut.Keys.OrderBy(k => k));
 
-            var writeProtection = Packages.Xml(docOut, "word/settings.xml").Element(XName.Get("writeProtection", Packages.NsW));
-            Assert.Equal("1", (string)writeProtection.Attribute(XName.Get("recommended", Packages.NsW)));
-            Assert.Equal("2", Packages.Xml(docOut, "docProps/app.xml").Element(XName.Get("DocSecurity", Packages.NsApp)).Value);
-            var fileSharing = Packages.Xml(bookOut, "xl/workbook.xml").Element(XName.Get("fileSharing", Packages.NsX));
+            var writeProtection = Packages.Xml(docOut, "word/settings.xml").Element(XName.Get("writeProtection", NS_WORDPROCESSING));
+            Assert.Equal("1", (string)writeProtection.Attribute(XName.Get("recommended", NS_WORDPROCESSING)));
+            Assert.Equal("2", Packages.Xml(docOut, "docProps/app.xml").Element(XName.Get("DocSecurity", NS_EXTENDED_PROPERTIES)).Value);
+            var fileSharing = Packages.Xml(bookOut, "xl/workbook.xml").Element(XName.Get("fileSharing", NS_SPREADSHEET));
             Assert.Equal("1", (string)fileSharing.Attribute("readOnlyRecommended"));
         }
 
@@ -222,7 +223,7 @@ namespace OptiOpenXML.Tests
             Assert.Equal(new[] { "Paint.Picture" }, Packages.Xml(doc, "word/document.xml").Descendants(XName.Get("OLEObject", "urn:schemas-microsoft-com:office:office")).Select(o => (string)o.Attribute("ProgID")));
             Assert.False(doc.ContainsKey("word/embeddings/Worksheet.xlsx"));
             var slides = Packages.Read(results[1].OutputFilePath);
-            Assert.Empty(Packages.Xml(slides, "ppt/slides/slide1.xml").Descendants(XName.Get("graphicFrame", Packages.NsP)));
+            Assert.Empty(Packages.Xml(slides, "ppt/slides/slide1.xml").Descendants(XName.Get("graphicFrame", NS_PRESENTATION)));
             Assert.False(slides.ContainsKey("ppt/embeddings/Worksheet1.xlsx"));
             Assert.DoesNotContain("Worksheet1", slides["ppt/slides/_rels/slide1.xml.rels"]);
         }
@@ -250,7 +251,7 @@ namespace OptiOpenXML.Tests
             const string visible = "<a:solidFill><a:srgbClr val=\"FF0000\"/></a:solidFill>";
             const string invisible = "<a:noFill/><a:ln><a:noFill/></a:ln>";
             var parts = Packages.Xlsx("<sheetData/><drawing r:id=\"rId1\"/>", Packages.Rel("rId1", "drawing", "../drawings/drawing1.xml"));
-            parts["xl/drawings/drawing1.xml"] = Packages.Decl + "<xdr:wsDr xmlns:xdr=\"" + Packages.NsXdr + "\" xmlns:a=\"" + Packages.NsA + "\">"
+            parts["xl/drawings/drawing1.xml"] = Packages.Decl + "<xdr:wsDr xmlns:xdr=\"" + NS_SPREADSHEET_DRAWING + "\" xmlns:a=\"" + NS_DRAWING_MAIN + "\">"
                 + Anchor(Shape(2, "cx=\"0\" cy=\"100\"", visible))
                 + Anchor(Shape(3, "cx=\"100\" cy=\"100\"", invisible))
                 + Anchor(Shape(4, "cx=\"50\" cy=\"50\"", visible))
@@ -266,8 +267,8 @@ namespace OptiOpenXML.Tests
 
             var drawing = Packages.Xml(Packages.Read(Run().Single().OutputFilePath), "xl/drawings/drawing1.xml");
 
-            var anchors = drawing.Elements(XName.Get("twoCellAnchor", Packages.NsXdr)).ToList();
-            Assert.Equal(new[] { "3", "5", "6", "7" }, anchors.Select(a => (string)a.Descendants(XName.Get("cNvPr", Packages.NsXdr)).Single().Attribute("id")));
+            var anchors = drawing.Elements(XName.Get("twoCellAnchor", NS_SPREADSHEET_DRAWING)).ToList();
+            Assert.Equal(new[] { "3", "5", "6", "7" }, anchors.Select(a => (string)a.Descendants(XName.Get("cNvPr", NS_SPREADSHEET_DRAWING)).Single().Attribute("id")));
         }
 
         /// <summary>

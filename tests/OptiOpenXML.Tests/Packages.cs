@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using System.Xml.Linq;
 using OptiOpenXML.OXMLFile;
+using static OptiOpenXML.OXMLFile.OXMLConst;
 
 namespace OptiOpenXML.Tests
 {
@@ -14,15 +15,6 @@ namespace OptiOpenXML.Tests
     /// </summary>
     static class Packages
     {
-        public const string NsRel = "http://schemas.openxmlformats.org/officeDocument/2006/relationships";
-        public const string NsPkgRel = "http://schemas.openxmlformats.org/package/2006/relationships";
-        public const string NsTypes = "http://schemas.openxmlformats.org/package/2006/content-types";
-        public const string NsW = "http://schemas.openxmlformats.org/wordprocessingml/2006/main";
-        public const string NsX = "http://schemas.openxmlformats.org/spreadsheetml/2006/main";
-        public const string NsP = "http://schemas.openxmlformats.org/presentationml/2006/main";
-        public const string NsA = "http://schemas.openxmlformats.org/drawingml/2006/main";
-        public const string NsXdr = "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing";
-        public const string NsApp = "http://schemas.openxmlformats.org/officeDocument/2006/extended-properties";
         public const string Decl = "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>\r\n";
 
         private static readonly string root = Path.Combine(Path.GetTempPath(), "OptiOpenXML.Tests", Guid.NewGuid().ToString("N"));
@@ -78,12 +70,12 @@ namespace OptiOpenXML.Tests
 
         public static string Rel(string id, string type, string target)
         {
-            return string.Format("<Relationship Id=\"{0}\" Type=\"{1}\" Target=\"{2}\"/>", id, type.StartsWith("http") ? type : NsRel + "/" + type, target);
+            return string.Format("<Relationship Id=\"{0}\" Type=\"{1}\" Target=\"{2}\"/>", id, type.StartsWith("http") ? type : NS_RELATIONSHIPS + "/" + type, target);
         }
 
         public static string Rels(params string[] relationships)
         {
-            return Decl + "<Relationships xmlns=\"" + NsPkgRel + "\">" + string.Concat(relationships) + "</Relationships>";
+            return Decl + "<Relationships xmlns=\"" + NS_PACKAGE_RELATIONSHIPS + "\">" + string.Concat(relationships) + "</Relationships>";
         }
 
         public static string Override(string partName, string contentType)
@@ -93,7 +85,7 @@ namespace OptiOpenXML.Tests
 
         public static string ContentTypes(params string[] overrides)
         {
-            return Decl + "<Types xmlns=\"" + NsTypes + "\">"
+            return Decl + "<Types xmlns=\"" + NS_CONTENT_TYPES + "\">"
                 + "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>"
                 + "<Default Extension=\"xml\" ContentType=\"application/xml\"/>"
                 + "<Default Extension=\"bin\" ContentType=\"application/vnd.openxmlformats-officedocument.oleObject\"/>"
@@ -104,7 +96,7 @@ namespace OptiOpenXML.Tests
 
         public static string App()
         {
-            return Decl + "<Properties xmlns=\"" + NsApp + "\" xmlns:vt=\"http://schemas.openxmlformats.org/officeDocument/2006/docPropsVTypes\">"
+            return Decl + "<Properties xmlns=\"" + NS_EXTENDED_PROPERTIES + "\" xmlns:vt=\"http://schemas.openxmlformats.org/officeDocument/2006/docPropsVTypes\">"
                 + "<Application>Tests</Application>\r\n  <DocSecurity>0</DocSecurity><ScaleCrop>false</ScaleCrop></Properties>";
         }
 
@@ -122,10 +114,10 @@ namespace OptiOpenXML.Tests
                     Rel("rId1", "officeDocument", "word/document.xml"),
                     Rel("rId2", "extended-properties", "docProps/app.xml")),
                 ["docProps/app.xml"] = App(),
-                ["word/document.xml"] = Decl + "<w:document xmlns:w=\"" + NsW + "\" xmlns:r=\"" + NsRel + "\""
+                ["word/document.xml"] = Decl + "<w:document xmlns:w=\"" + NS_WORDPROCESSING + "\" xmlns:r=\"" + NS_RELATIONSHIPS + "\""
                     + " xmlns:v=\"urn:schemas-microsoft-com:vml\" xmlns:o=\"urn:schemas-microsoft-com:office:office\">"
                     + "<w:body>" + body + "<w:sectPr/></w:body></w:document>",
-                ["word/settings.xml"] = Decl + "<w:settings xmlns:w=\"" + NsW + "\"><w:zoom w:percent=\"100\"/><w:defaultTabStop w:val=\"720\"/></w:settings>",
+                ["word/settings.xml"] = Decl + "<w:settings xmlns:w=\"" + NS_WORDPROCESSING + "\"><w:zoom w:percent=\"100\"/><w:defaultTabStop w:val=\"720\"/></w:settings>",
                 ["word/_rels/document.xml.rels"] = Rels(new[] { Rel("rIdS", "settings", "settings.xml") }.Concat(relationships).ToArray()),
             };
         }
@@ -145,17 +137,17 @@ namespace OptiOpenXML.Tests
                     Rel("rId1", "officeDocument", "xl/workbook.xml"),
                     Rel("rId2", "extended-properties", "docProps/app.xml")),
                 ["docProps/app.xml"] = App(),
-                ["xl/workbook.xml"] = Decl + "<workbook xmlns=\"" + NsX + "\" xmlns:r=\"" + NsRel + "\">"
+                ["xl/workbook.xml"] = Decl + "<workbook xmlns=\"" + NS_SPREADSHEET + "\" xmlns:r=\"" + NS_RELATIONSHIPS + "\">"
                     + "<fileVersion appName=\"xl\"/><workbookPr/><sheets><sheet name=\"Sheet1\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>",
                 ["xl/_rels/workbook.xml.rels"] = Rels(
                     Rel("rId1", "worksheet", "worksheets/sheet1.xml"),
                     Rel("rId2", "styles", "styles.xml")),
-                ["xl/styles.xml"] = Decl + "<styleSheet xmlns=\"" + NsX + "\">"
+                ["xl/styles.xml"] = Decl + "<styleSheet xmlns=\"" + NS_SPREADSHEET + "\">"
                     + "<borders count=\"2\"><border><left/><right/><top/><bottom/><diagonal/></border>"
                     + "<border><left style=\"thin\"/><right/><top/><bottom/><diagonal/></border></borders>"
                     + "<cellStyleXfs count=\"1\"><xf borderId=\"0\"/></cellStyleXfs>"
                     + "<cellXfs count=\"2\"><xf xfId=\"0\" borderId=\"0\"/><xf xfId=\"0\" borderId=\"1\" applyBorder=\"1\"/></cellXfs></styleSheet>",
-                ["xl/worksheets/sheet1.xml"] = Decl + "<worksheet xmlns=\"" + NsX + "\" xmlns:r=\"" + NsRel + "\">" + sheet + "</worksheet>",
+                ["xl/worksheets/sheet1.xml"] = Decl + "<worksheet xmlns=\"" + NS_SPREADSHEET + "\" xmlns:r=\"" + NS_RELATIONSHIPS + "\">" + sheet + "</worksheet>",
             };
             if (sheetRelationships.Length > 0)
             {
@@ -178,10 +170,10 @@ namespace OptiOpenXML.Tests
                     Rel("rId1", "officeDocument", "ppt/presentation.xml"),
                     Rel("rId2", "extended-properties", "docProps/app.xml")),
                 ["docProps/app.xml"] = App(),
-                ["ppt/presentation.xml"] = Decl + "<p:presentation xmlns:p=\"" + NsP + "\" xmlns:r=\"" + NsRel + "\">"
+                ["ppt/presentation.xml"] = Decl + "<p:presentation xmlns:p=\"" + NS_PRESENTATION + "\" xmlns:r=\"" + NS_RELATIONSHIPS + "\">"
                     + "<p:sldIdLst><p:sldId id=\"256\" r:id=\"rId2\"/></p:sldIdLst></p:presentation>",
                 ["ppt/_rels/presentation.xml.rels"] = Rels(Rel("rId2", "slide", "slides/slide1.xml")),
-                ["ppt/slides/slide1.xml"] = Decl + "<p:sld xmlns:a=\"" + NsA + "\" xmlns:r=\"" + NsRel + "\" xmlns:p=\"" + NsP + "\">"
+                ["ppt/slides/slide1.xml"] = Decl + "<p:sld xmlns:a=\"" + NS_DRAWING_MAIN + "\" xmlns:r=\"" + NS_RELATIONSHIPS + "\" xmlns:p=\"" + NS_PRESENTATION + "\">"
                     + "<p:cSld><p:spTree>" + shapes + "</p:spTree></p:cSld></p:sld>",
                 ["ppt/slides/_rels/slide1.xml.rels"] = Rels(slideRelationships),
             };

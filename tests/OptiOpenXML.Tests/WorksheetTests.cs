@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Xml.Linq;
 using OptiOpenXML.OXMLFile;
 using Xunit;
+using static OptiOpenXML.OXMLFile.OXMLConst;
 
 namespace OptiOpenXML.Tests
 {
@@ -16,7 +17,7 @@ namespace OptiOpenXML.Tests
     /// </summary>
     public class WorksheetTests
     {
-        private static readonly XNamespace x = Packages.NsX;
+        private static readonly XNamespace x = NS_SPREADSHEET;
 
         private const string Sheet =
             "<dimension ref=\"A1:H9\"/>"
@@ -45,7 +46,7 @@ namespace OptiOpenXML.Tests
                 Packages.Rel("rId1", "worksheet", "worksheets/sheet1.xml"),
                 Packages.Rel("rId2", "styles", "styles.xml"),
                 Packages.Rel("rId3", "calcChain", "calcChain.xml"));
-            parts["xl/calcChain.xml"] = Packages.Decl + "<calcChain xmlns=\"" + Packages.NsX + "\"><c r=\"A2\" i=\"1\"/><c r=\"B2\"/></calcChain>";
+            parts["xl/calcChain.xml"] = Packages.Decl + "<calcChain xmlns=\"" + NS_SPREADSHEET + "\"><c r=\"A2\" i=\"1\"/><c r=\"B2\"/></calcChain>";
             parts["xl/printerSettings/printerSettings1.bin"] = "printer";
             return parts;
         }
@@ -166,7 +167,7 @@ namespace OptiOpenXML.Tests
             var pageSetup = SheetXml(parts).Element(x + "pageSetup");
 
             Assert.Equal("portrait", (string)pageSetup.Attribute("orientation"));
-            Assert.Null(pageSetup.Attribute(XName.Get("id", Packages.NsRel)));
+            Assert.Null(pageSetup.Attribute(XName.Get("id", NS_RELATIONSHIPS)));
             Assert.False(parts.ContainsKey("xl/printerSettings/printerSettings1.bin"));
             Assert.DoesNotContain("printerSettings", parts["xl/worksheets/_rels/sheet1.xml.rels"]);
         }

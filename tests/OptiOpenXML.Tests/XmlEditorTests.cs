@@ -6,6 +6,7 @@ using OptiOpenXML.OXMLFile.Docx;
 using OptiOpenXML.OXMLFile.Xlsx;
 using Xunit;
 using XMLEditor;
+using static OptiOpenXML.OXMLFile.OXMLConst;
 
 namespace OptiOpenXML.Tests
 {
@@ -59,15 +60,15 @@ namespace OptiOpenXML.Tests
         public void PartsComeBackEquivalent()
         {
             var folder = Packages.NewFolder();
-            var sheet = Packages.Decl + "<worksheet xmlns=\"" + Packages.NsX + "\" xmlns:r=\"" + Packages.NsRel + "\""
+            var sheet = Packages.Decl + "<worksheet xmlns=\"" + NS_SPREADSHEET + "\" xmlns:r=\"" + NS_RELATIONSHIPS + "\""
                 + " xmlns:mc=\"http://schemas.openxmlformats.org/markup-compatibility/2006\" mc:Ignorable=\"x14ac\""
                 + " xmlns:x14ac=\"http://schemas.microsoft.com/office/spreadsheetml/2009/9/ac\">"
                 + "<dimension ref=\"A1\"/><sheetData><row r=\"1\" x14ac:dyDescent=\"0.25\"><c r=\"A1\" t=\"s\"><v>0</v></c></row></sheetData>"
                 + "<pageSetup orientation=\"portrait\" r:id=\"rId1\"/></worksheet>";
             var body = Packages.Decl + "<w:document xmlns:wpc=\"http://schemas.microsoft.com/office/word/2010/wordprocessingCanvas\""
                 + " xmlns:mc=\"http://schemas.openxmlformats.org/markup-compatibility/2006\" xmlns:o=\"urn:schemas-microsoft-com:office:office\""
-                + " xmlns:r=\"" + Packages.NsRel + "\" xmlns:v=\"urn:schemas-microsoft-com:vml\""
-                + " xmlns:w14=\"http://schemas.microsoft.com/office/word/2010/wordml\" xmlns:w=\"" + Packages.NsW + "\""
+                + " xmlns:r=\"" + NS_RELATIONSHIPS + "\" xmlns:v=\"urn:schemas-microsoft-com:vml\""
+                + " xmlns:w14=\"http://schemas.microsoft.com/office/word/2010/wordml\" xmlns:w=\"" + NS_WORDPROCESSING + "\""
                 + " xmlns:wps=\"http://schemas.microsoft.com/office/word/2010/wordprocessingShape\" mc:Ignorable=\"w14 wpc\">"
                 + "<w:body>\r\n  <!-- note --><w:p w14:paraId=\"1A2B\"><w:r><w:t xml:space=\"preserve\"> a &amp; b </w:t></w:r></w:p>"
                 + "<mc:AlternateContent><mc:Choice Requires=\"wps\"><w:r><w:pict><v:shape o:spid=\"s1\"/></w:pict></w:r></mc:Choice>"
@@ -139,15 +140,15 @@ namespace OptiOpenXML.Tests
             settings.SetReadOnlyRecommended();
             settings.SaveIfEdit();
             var first = Load(settingsPath).Elements().First();
-            Assert.Equal(XName.Get("writeProtection", Packages.NsW), first.Name);
-            Assert.Equal("1", (string)first.Attribute(XName.Get("recommended", Packages.NsW)));
+            Assert.Equal(XName.Get("writeProtection", NS_WORDPROCESSING), first.Name);
+            Assert.Equal("1", (string)first.Attribute(XName.Get("recommended", NS_WORDPROCESSING)));
             Assert.Contains("<w:writeProtection w:recommended=\"1\"", File.ReadAllText(settingsPath));
 
             var appPath = WriteFile(folder, "app.xml", docx["docProps/app.xml"]);
             var app = new DocPropsAppFile(appPath);
             app.SetDocSecurity(2);
             app.SaveIfEdit();
-            Assert.Equal("2", Load(appPath).Element(XName.Get("DocSecurity", Packages.NsApp)).Value);
+            Assert.Equal("2", Load(appPath).Element(XName.Get("DocSecurity", NS_EXTENDED_PROPERTIES)).Value);
 
             var typesPath = WriteFile(folder, "types.xml", docx["[Content_Types].xml"]);
             var types = new ContentTypesFile(typesPath);
@@ -156,7 +157,7 @@ namespace OptiOpenXML.Tests
             types.SaveIfEdit();
             var typesXml = Load(typesPath);
             Assert.DoesNotContain(typesXml.Elements(), e => (string)e.Attribute("PartName") == "/word/settings.xml");
-            Assert.Equal("image/jpeg", (string)typesXml.Elements(XName.Get("Default", Packages.NsTypes)).Last().Attribute("ContentType"));
+            Assert.Equal("image/jpeg", (string)typesXml.Elements(XName.Get("Default", NS_CONTENT_TYPES)).Last().Attribute("ContentType"));
             Assert.Contains("<Default Extension=\"jpeg\" ContentType=\"image/jpeg\" />", File.ReadAllText(typesPath));
 
             var xlsx = Packages.Xlsx("");
@@ -167,7 +168,7 @@ namespace OptiOpenXML.Tests
             workbook.SaveIfEdit();
             var names = Load(workbookPath).Elements().Select(e => e.Name.LocalName).ToArray();
             Assert.Equal(new[] { "fileVersion", "fileSharing", "workbookPr", "sheets" }, names);
-            Assert.Equal("1", (string)Load(workbookPath).Element(XName.Get("fileSharing", Packages.NsX)).Attribute("readOnlyRecommended"));
+            Assert.Equal("1", (string)Load(workbookPath).Element(XName.Get("fileSharing", NS_SPREADSHEET)).Attribute("readOnlyRecommended"));
         }
     }
 }
