@@ -235,15 +235,16 @@ namespace OptiOpenXML.Tests
                 + shape + "<xdr:clientData/></xdr:twoCellAnchor>";
         }
 
-        private static string Shape(int id, string size, string fill)
+        private static string Shape(int id, string size, string fill, string txBody = "")
         {
             return "<xdr:sp><xdr:nvSpPr><xdr:cNvPr id=\"" + id + "\" name=\"Shape " + id + "\"/><xdr:cNvSpPr/></xdr:nvSpPr>"
-                + "<xdr:spPr><a:xfrm><a:off x=\"10\" y=\"10\"/><a:ext " + size + "/></a:xfrm><a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom>" + fill + "</xdr:spPr></xdr:sp>";
+                + "<xdr:spPr><a:xfrm><a:off x=\"10\" y=\"10\"/><a:ext " + size + "/></a:xfrm><a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom>" + fill + "</xdr:spPr>" + txBody + "</xdr:sp>";
         }
 
         /// <summary>
         /// Shapes of size zero, invisible ones and duplicates go with their anchors, but the shape a
-        /// remaining connector starts from is kept.
+        /// remaining connector starts from is kept, and so is a no-fill box whose text is in a later
+        /// paragraph.
         /// </summary>
         [Fact]
         public void RemoveExcelShapes()
@@ -259,6 +260,7 @@ namespace OptiOpenXML.Tests
                 + Anchor(Shape(6, "cx=\"80\" cy=\"60\"", visible))
                 + Anchor("<xdr:cxnSp><xdr:nvCxnSpPr><xdr:cNvPr id=\"7\" name=\"Connector\"/><xdr:cNvCxnSpPr><a:stCxn id=\"3\" idx=\"0\"/><a:endCxn id=\"6\" idx=\"0\"/></xdr:cNvCxnSpPr></xdr:nvCxnSpPr>"
                     + "<xdr:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"100\" cy=\"0\"/></a:xfrm><a:prstGeom prst=\"line\"><a:avLst/></a:prstGeom><a:ln>" + visible + "</a:ln></xdr:spPr></xdr:cxnSp>")
+                + Anchor(Shape(8, "cx=\"100\" cy=\"100\"", invisible, "<xdr:txBody><a:bodyPr/><a:lstStyle/><a:p><a:endParaRPr lang=\"en-US\"/></a:p><a:p><a:r><a:t>Total</a:t></a:r></a:p></xdr:txBody>"))
                 + "</xdr:wsDr>";
             Load(Write("shapes.xlsx", parts));
             model.OptiOptions.Excel.RemoveSizeZeroShape = true;
@@ -268,7 +270,7 @@ namespace OptiOpenXML.Tests
             var drawing = Packages.Xml(Packages.Read(Run().Single().OutputFilePath), "xl/drawings/drawing1.xml");
 
             var anchors = drawing.Elements(XName.Get("twoCellAnchor", NS_SPREADSHEET_DRAWING)).ToList();
-            Assert.Equal(new[] { "3", "5", "6", "7" }, anchors.Select(a => (string)a.Descendants(XName.Get("cNvPr", NS_SPREADSHEET_DRAWING)).Single().Attribute("id")));
+            Assert.Equal(new[] { "3", "5", "6", "7", "8" }, anchors.Select(a => (string)a.Descendants(XName.Get("cNvPr", NS_SPREADSHEET_DRAWING)).Single().Attribute("id")));
         }
 
         /// <summary>

@@ -119,20 +119,15 @@ namespace OptiOpenXML.OXMLFile.Xlsx
             if (options.excel.removeInvisibleShape)
             {
                 // A shape is invisible only when both its fill and its outline are noFill and it
-                // carries no text that is not whitespace. Only the first run of the first
-                // paragraph is inspected.
+                // carries no text that is not whitespace in any a:t of its txBody.
                 if (spPr?.First("noFill", nsDrawingMain) != null)
                 {
                     var ledFill = spPr?.First("ln", nsDrawingMain)?.First("noFill", nsDrawingMain);
                     if (ledFill != null)
                     {
                         var txBody = sp.First("txBody", nsSpreadsheetDrawing);
-                        var text = txBody?.First("p", nsDrawingMain)?.First("r", nsDrawingMain)?.First("t", nsDrawingMain);
-                        if (text == null)
-                        {
-                            return true;
-                        }
-                        else if (!text.GetChildren(XmlNodeType.Text).Where(txt => !string.IsNullOrWhiteSpace(txt.Value)).Any())
+                        var texts = txBody?.FindDescendants("t", nsDrawingMain) ?? new List<IElement>();
+                        if (!texts.Any(text => text.GetChildren(XmlNodeType.Text).Where(txt => !string.IsNullOrWhiteSpace(txt.Value)).Any()))
                         {
                             return true;
                         }
