@@ -1053,12 +1053,12 @@ namespace OptiOpenXML
             string param1_2, channel;
             if (fullyOpacity)
             {
-                param1_2 = String.Format("-c 0 -q {2} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality);
+                param1_2 = String.Format("-c 0 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
                 channel = "BGR";
             }
             else
             {
-                param1_2 = String.Format("-c 22 -q {2} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality);
+                param1_2 = String.Format("-c 22 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
                 channel = "BGRA";
             }
             try

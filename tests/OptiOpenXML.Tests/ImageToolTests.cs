@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using OptiOpenXML.Tools;
@@ -145,7 +146,8 @@ namespace OptiOpenXML.Tests
         }
 
         /// <summary>
-        /// A JPEG XR recompressed, and one trimmed and resized, decode to the expected size.
+        /// A JPEG XR recompressed, and one trimmed and resized, decode to the expected size; the
+        /// trimmed one keeps the quality given.
         /// </summary>
         [Fact]
         public void JpegXr()
@@ -161,6 +163,9 @@ namespace OptiOpenXML.Tests
             var trimmed = NewPath("trim.wdp");
             OpenXMLOptimizer.TrimResizeImageJpegXr(input, trimmed, new Size(30, 20), new Rectangle(5, 5, 20, 10), 80, true);
             Assert.Equal("20x10", DecodedSize(trimmed));
+            // At quality 80 the trimmed picture stays close to the same region of its source.
+            var region = Make("region.bmp", "\"" + bitmap + "\" -resize 30x20! -crop 20x10+5+5!");
+            Assert.True(double.Parse(Run("/usr/bin/compare", "-metric PSNR \"" + trimmed + ".decoded.bmp\" \"" + region + "\" null:"), CultureInfo.InvariantCulture) > 40);
             Assert.False(File.Exists(input + ".bmp"));
             Assert.False(File.Exists(trimmed + ".bmp"));
         }
