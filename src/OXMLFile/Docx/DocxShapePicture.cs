@@ -77,6 +77,8 @@ namespace OptiOpenXML.OXMLFile.Docx
         {
             get
             {
+                if (ext is null)
+                    return new OXMLSize(long.MaxValue, long.MaxValue);
                 long cx = long.Parse(ext.GetAttribute("cx"));
                 long cy = long.Parse(ext.GetAttribute("cy"));
                 foreach (var grpSp in grpSpList)

@@ -81,7 +81,9 @@ namespace OptiOpenXML.OXMLFile.Pptx
         {
             get
             {
-                // Throws if xfrm or ext is missing or cx is not an integer.
+                // Without xfrm or ext the size is unknown, as for an incomplete group below.
+                if (ext is null)
+                    return new OXMLSize(long.MaxValue, long.MaxValue);
                 long cx = long.Parse(ext.GetAttribute("cx"));
                 long cy = long.Parse(ext.GetAttribute("cy"));
                 foreach (var grpSp in grpSpList)

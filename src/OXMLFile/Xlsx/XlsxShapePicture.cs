@@ -41,7 +41,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
             spPr = shape.First("spPr", "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing");
             blipFill = shape.First("blipFill", "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing");
 
-            // A shape without xfrm leaves ext null, and then Size cannot be read.
+            // A shape without xfrm leaves ext null, and then Size is unknown.
             ext = spPr.First("xfrm", "http://schemas.openxmlformats.org/drawingml/2006/main")?.First("ext", "http://schemas.openxmlformats.org/drawingml/2006/main");
             blip = blipFill.First("blip", "http://schemas.openxmlformats.org/drawingml/2006/main");
             srcRect = blipFill.First("srcRect", "http://schemas.openxmlformats.org/drawingml/2006/main");
@@ -103,6 +103,10 @@ namespace OptiOpenXML.OXMLFile.Xlsx
             get
             {
                 // このPictureのサイズ
+                if (ext == null)
+                {
+                    return new OXMLSize(long.MaxValue, long.MaxValue);
+                }
                 long cx = long.Parse(ext.GetAttribute("cx"));
                 long cy = long.Parse(ext.GetAttribute("cy"));
 
