@@ -681,6 +681,8 @@ namespace OptiOpenXML
                 }
                 catch (AggregateException aex)
                 {
+                    log.Error(aex);
+                    processedFileCount++;
                     // The multithreaded load reports its failures as an AggregateException. Out of
                     // memory gets its own message when any inner exception is one.
                     if (aex.InnerExceptions.Where(inner => inner is OutOfMemoryException).Any())

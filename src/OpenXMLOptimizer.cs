@@ -2,6 +2,7 @@ using log4net;
 using OptiOpenXML.OXMLFile;
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -1053,12 +1054,12 @@ namespace OptiOpenXML
             string param1_2, channel;
             if (fullyOpacity)
             {
-                param1_2 = String.Format("-c 0 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
+                param1_2 = String.Format(CultureInfo.InvariantCulture, "-c 0 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
                 channel = "BGR";
             }
             else
             {
-                param1_2 = String.Format("-c 22 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
+                param1_2 = String.Format(CultureInfo.InvariantCulture, "-c 22 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
                 channel = "BGRA";
             }
             try
@@ -1147,7 +1148,7 @@ namespace OptiOpenXML
             {
                 antiAliasing = 1;
             }
-            string param = String.Format("-channel RGBA -background #ffffff00 -density {2}x{3} -units PixelsPerInch \"{0}\" -resize {4}x{5} -strip -quality {6} \"{1}\"",
+            string param = String.Format(CultureInfo.InvariantCulture, "-channel RGBA -background #ffffff00 -density {2}x{3} -units PixelsPerInch \"{0}\" -resize {4}x{5} -strip -quality {6} \"{1}\"",
                 infile, outfile,
                 imageInfo.Resolution.width / imageInfo.Width * newSize.Width * antiAliasing,
                 imageInfo.Resolution.height / imageInfo.Height * newSize.Height * antiAliasing,
@@ -1210,11 +1211,11 @@ namespace OptiOpenXML
             {
                 // JXREncApp takes quality as 0..1 with one decimal: 80 becomes "0.8". -c 0 drops
                 // alpha for opaque images, -c 22 keeps it.
-                param2 = String.Format("-c 0 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile, outfile, quality / 100.0);
+                param2 = String.Format(CultureInfo.InvariantCulture, "-c 0 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile, outfile, quality / 100.0);
             }
             else
             {
-                param2 = String.Format("-c 22 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile, outfile, quality / 100.0);
+                param2 = String.Format(CultureInfo.InvariantCulture, "-c 22 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile, outfile, quality / 100.0);
             }
             try
             {
@@ -1281,7 +1282,7 @@ namespace OptiOpenXML
                         info.CompressionType = fields[5];
                         info.CompressionQuality = int.Parse(fields[6]);
 
-                        info.Resolution = new SizeD(Double.Parse(fields[7]), Double.Parse(fields[8]));
+                        info.Resolution = new SizeD(Double.Parse(fields[7], CultureInfo.InvariantCulture), Double.Parse(fields[8], CultureInfo.InvariantCulture));
                     }
                     pages++;
                 }
@@ -1356,7 +1357,7 @@ namespace OptiOpenXML
                 info.CompressionType = "JPEG";
                 info.CompressionQuality = int.Parse(fields[3]);
 
-                info.Resolution = new SizeD(Double.Parse(fields[4]), Double.Parse(fields[5]));
+                info.Resolution = new SizeD(Double.Parse(fields[4], CultureInfo.InvariantCulture), Double.Parse(fields[5], CultureInfo.InvariantCulture));
                 info.Pages = 1;
                 if (info.Resolution.width == 0)
                 {

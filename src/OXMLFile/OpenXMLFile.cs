@@ -716,12 +716,22 @@ namespace OptiOpenXML.OXMLFile
                     try
                     {
                         // File.Move on .NET Framework throws when the destination exists, so any
-                        // existing output is deleted first.
+                        // existing output is deleted first. When that is the locked file itself,
+                        // this object's own handle would block the delete; the lock is taken again
+                        // on the new file.
+                        if (outputFilePath == lockFilePath)
+                        {
+                            fileStream.Close();
+                        }
                         if(File.Exists(outputFilePath))
                         {
                             File.Delete(outputFilePath);
                         }
                         File.Move(tempPath, outputFilePath);
+                        if (outputFilePath == lockFilePath)
+                        {
+                            fileStream = new FileStream(lockFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
+                        }
                         break;
                     }
                     catch (IOException e)

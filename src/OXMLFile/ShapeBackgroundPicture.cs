@@ -24,7 +24,7 @@ namespace OptiOpenXML.OXMLFile {
       for (parent = spPr.Parent; parent != null; parent = parent.Parent) {
         if (parent.ElementEquals ("grpSp", "http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing")) {
           grpSpList.Add (parent);
-        } else if (parent.ElementEquals ("grpSp", "http://schemas.openxmlformats.org/wordprocessingml/2006/main")) {
+        } else if (parent.ElementEquals ("wgp", "http://schemas.microsoft.com/office/word/2010/wordprocessingGroup") || parent.ElementEquals ("grpSp", "http://schemas.microsoft.com/office/word/2010/wordprocessingGroup")) {
           grpSpList.Add (parent);
         } else if (parent.ElementEquals ("grpSp", "http://schemas.openxmlformats.org/presentationml/2006/main")) {
           grpSpList.Add (parent);

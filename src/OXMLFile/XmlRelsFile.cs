@@ -37,18 +37,18 @@ namespace OptiOpenXML.OXMLFile {
     }
     /// <summary>
     /// The .rels must be read first, because references are matched to relationships by id. Ids
-    /// with no matching relationship are ignored.
+    /// with no matching relationship, and image layers that name none, are ignored.
     /// </summary>
     public void Parse () {
       this.relsEditor = ParseRelsFile (this.relsFileName, this.relationships);
       this.xmlEditor = ParseXmlFile (this.xmlFileName, pictures, objects);
       foreach (var pic in pictures) {
-        if (relationships.TryGetValue (pic.rId, out Relationship ship)) {
+        if (pic.rId != null && relationships.TryGetValue (pic.rId, out Relationship ship)) {
           ship.pictures.Add (pic);
         }
         if (pic.ExtImage != null) {
           foreach (var extPic in pic.ExtImage) {
-            if (relationships.TryGetValue (extPic.rId, out ship)) {
+            if (extPic.rId != null && relationships.TryGetValue (extPic.rId, out ship)) {
               ship.pictures.Add (extPic);
             }
           }

@@ -184,6 +184,24 @@ namespace OptiOpenXML.Tests
         }
 
         /// <summary>
+        /// With no output suffix, prefix or folder the output replaces the original, which stays
+        /// locked against writing while it is loaded, and a second run works from it.
+        /// </summary>
+        [Fact]
+        public void ReplaceOriginal()
+        {
+            var doc = Write("doc.docx", Docx());
+            Load(doc);
+            model.OptiOptions.OutputFile.Suffix = null;
+
+            Assert.Equal(doc, Run().Single().OutputFilePath);
+            Assert.Throws<IOException>(() => File.OpenWrite(doc));
+            Assert.Equal(doc, Run().Single().OutputFilePath);
+            Assert.Equal(Docx().Keys.OrderBy(k => k), Packages.Read(doc).Keys.OrderBy(k => k));
+            Assert.Empty(errors);
+        }
+
+        /// <summary>
         /// Paint objects go under olePictureToImage and other objects under oleOtherToImage, each with
         /// its embedding, which is then unreferenced.
         /// </summary>
@@ -241,10 +259,23 @@ namespace OptiOpenXML.Tests
                 + "<xdr:spPr><a:xfrm><a:off x=\"10\" y=\"10\"/><a:ext " + size + "/></a:xfrm><a:prstGeom prst=\"rect\"><a:avLst/></a:prstGeom>" + fill + "</xdr:spPr>" + txBody + "</xdr:sp>";
         }
 
+        private static string Group(int id, string size, string children)
+        {
+            return "<xdr:grpSp><xdr:nvGrpSpPr><xdr:cNvPr id=\"" + id + "\" name=\"Group " + id + "\"/><xdr:cNvGrpSpPr/></xdr:nvGrpSpPr>"
+                + "<xdr:grpSpPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext " + size + "/><a:chOff x=\"0\" y=\"0\"/><a:chExt " + size + "/></a:xfrm></xdr:grpSpPr>" + children + "</xdr:grpSp>";
+        }
+
+        private static string Connector(int id, int start, string size)
+        {
+            return "<xdr:cxnSp><xdr:nvCxnSpPr><xdr:cNvPr id=\"" + id + "\" name=\"Connector " + id + "\"/><xdr:cNvCxnSpPr><a:stCxn id=\"" + start + "\" idx=\"0\"/></xdr:cNvCxnSpPr></xdr:nvCxnSpPr>"
+                + "<xdr:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext " + size + "/></a:xfrm><a:prstGeom prst=\"line\"><a:avLst/></a:prstGeom><a:ln><a:solidFill><a:srgbClr val=\"FF0000\"/></a:solidFill></a:ln></xdr:spPr></xdr:cxnSp>";
+        }
+
         /// <summary>
         /// Shapes of size zero, invisible ones and duplicates go with their anchors, but the shape a
         /// remaining connector starts from is kept, and so is a no-fill box whose text is in a later
-        /// paragraph.
+        /// paragraph. A kept connector's start inside a removed nested group brings the group back,
+        /// and with it the start of the connector inside that group.
         /// </summary>
         [Fact]
         public void RemoveExcelShapes()
@@ -261,6 +292,9 @@ namespace OptiOpenXML.Tests
                 + Anchor("<xdr:cxnSp><xdr:nvCxnSpPr><xdr:cNvPr id=\"7\" name=\"Connector\"/><xdr:cNvCxnSpPr><a:stCxn id=\"3\" idx=\"0\"/><a:endCxn id=\"6\" idx=\"0\"/></xdr:cNvCxnSpPr></xdr:nvCxnSpPr>"
                     + "<xdr:spPr><a:xfrm><a:off x=\"0\" y=\"0\"/><a:ext cx=\"100\" cy=\"0\"/></a:xfrm><a:prstGeom prst=\"line\"><a:avLst/></a:prstGeom><a:ln>" + visible + "</a:ln></xdr:spPr></xdr:cxnSp>")
                 + Anchor(Shape(8, "cx=\"100\" cy=\"100\"", invisible, "<xdr:txBody><a:bodyPr/><a:lstStyle/><a:p><a:endParaRPr lang=\"en-US\"/></a:p><a:p><a:r><a:t>Total</a:t></a:r></a:p></xdr:txBody>"))
+                + Anchor(Group(10, "cx=\"300\" cy=\"300\"", Group(11, "cx=\"0\" cy=\"0\"", Shape(12, "cx=\"30\" cy=\"30\"", invisible) + Shape(14, "cx=\"40\" cy=\"40\"", invisible) + Connector(13, 14, "cx=\"20\" cy=\"0\""))
+                    + Shape(15, "cx=\"70\" cy=\"90\"", visible)))
+                + Anchor(Connector(16, 12, "cx=\"120\" cy=\"0\""))
                 + "</xdr:wsDr>";
             Load(Write("shapes.xlsx", parts));
             model.OptiOptions.Excel.RemoveSizeZeroShape = true;
@@ -270,7 +304,7 @@ namespace OptiOpenXML.Tests
             var drawing = Packages.Xml(Packages.Read(Run().Single().OutputFilePath), "xl/drawings/drawing1.xml");
 
             var anchors = drawing.Elements(XName.Get("twoCellAnchor", NS_SPREADSHEET_DRAWING)).ToList();
-            Assert.Equal(new[] { "3", "5", "6", "7", "8" }, anchors.Select(a => (string)a.Descendants(XName.Get("cNvPr", NS_SPREADSHEET_DRAWING)).Single().Attribute("id")));
+            Assert.Equal(new[] { "3", "5", "6", "7", "8", "10 11 12 14 13 15", "16" }, anchors.Select(a => string.Join(" ", a.Descendants(XName.Get("cNvPr", NS_SPREADSHEET_DRAWING)).Select(c => (string)c.Attribute("id")))));
         }
 
         /// <summary>

@@ -123,7 +123,8 @@ namespace OptiOpenXML.Tests
         }
 
         /// <summary>
-        /// A workbook of one sheet. The styles hold a plain cell format (0) and a bordered one (1).
+        /// A workbook of one sheet. The styles hold a plain cell format (0), which leaves its cell
+        /// style at the default, and a bordered one (1).
         /// </summary>
         public static Dictionary<string, string> Xlsx(string sheet, params string[] sheetRelationships)
         {
@@ -146,7 +147,7 @@ namespace OptiOpenXML.Tests
                     + "<borders count=\"2\"><border><left/><right/><top/><bottom/><diagonal/></border>"
                     + "<border><left style=\"thin\"/><right/><top/><bottom/><diagonal/></border></borders>"
                     + "<cellStyleXfs count=\"1\"><xf borderId=\"0\"/></cellStyleXfs>"
-                    + "<cellXfs count=\"2\"><xf xfId=\"0\" borderId=\"0\"/><xf xfId=\"0\" borderId=\"1\" applyBorder=\"1\"/></cellXfs></styleSheet>",
+                    + "<cellXfs count=\"2\"><xf borderId=\"0\"/><xf xfId=\"0\" borderId=\"1\" applyBorder=\"1\"/></cellXfs></styleSheet>",
                 ["xl/worksheets/sheet1.xml"] = Decl + "<worksheet xmlns=\"" + NS_SPREADSHEET + "\" xmlns:r=\"" + NS_RELATIONSHIPS + "\">" + sheet + "</worksheet>",
             };
             if (sheetRelationships.Length > 0)

@@ -34,9 +34,9 @@ namespace OptiOpenXML.Tests
             + "<pageMargins left=\"0.7\" right=\"0.7\" top=\"0.75\" bottom=\"0.75\" header=\"0.3\" footer=\"0.3\"/>"
             + "<pageSetup orientation=\"portrait\" r:id=\"rId1\"/>";
 
-        private static Dictionary<string, string> Workbook()
+        private static Dictionary<string, string> Workbook(string sheet = Sheet)
         {
-            var parts = Packages.Xlsx(Sheet, Packages.Rel("rId1", "printerSettings", "../printerSettings/printerSettings1.bin"));
+            var parts = Packages.Xlsx(sheet, Packages.Rel("rId1", "printerSettings", "../printerSettings/printerSettings1.bin"));
             parts["[Content_Types].xml"] = Packages.ContentTypes(
                 Packages.Override("/xl/workbook.xml", "spreadsheetml.sheet.main+xml"),
                 Packages.Override("/xl/worksheets/sheet1.xml", "spreadsheetml.worksheet+xml"),
@@ -54,9 +54,9 @@ namespace OptiOpenXML.Tests
         /// <summary>
         /// Optimizes the workbook with the Excel options set by the caller; gives the saved package.
         /// </summary>
-        private static Dictionary<string, string> Optimize(Action<ExcelParam> set)
+        private static Dictionary<string, string> Optimize(Action<ExcelParam> set, string sheet = Sheet)
         {
-            var path = Packages.Write(Path.Combine(Packages.NewFolder(), "book.xlsx"), Workbook());
+            var path = Packages.Write(Path.Combine(Packages.NewFolder(), "book.xlsx"), Workbook(sheet));
             var options = new OptiOptions();
             options.outputFile.suffix = "_out";
             set(options.excel);
@@ -136,7 +136,9 @@ namespace OptiOpenXML.Tests
 
         /// <summary>
         /// Equal relative formulas in adjacent cells become one shared formula while a formula that
-        /// was already shared keeps its range; removing formulas keeps the values.
+        /// was already shared keeps its range; removing formulas keeps the values. A table reference,
+        /// a closing string, a long name that ends in digits and a function whose name ends in digits
+        /// come out as written, and only the formulas that really are the same are shared.
         /// </summary>
         [Fact]
         public void OptimizeAndRemoveFormulas()
@@ -150,6 +152,17 @@ namespace OptiOpenXML.Tests
                 "A3||t=shared;si=1;|3", "B3||t=shared;si=1;|4", "C3|||", "D3||t=shared;si=0;|6",
                 "A5|||", "D7|1||", "A9|||",
             }, optimized);
+
+            var names = Cells(SheetXml(Optimize(excel => excel.OptimizeFormula = true, "<sheetData>"
+                + "<row r=\"1\"><c r=\"A1\"><v>1</v></c><c r=\"B1\"><f>SUM(Table1[Col1])+A1</f><v>1</v></c><c r=\"C1\" t=\"str\"><f>A1&amp;\"x\"</f><v>1x</v></c></row>"
+                + "<row r=\"2\"><c r=\"B2\"><f>JANUARY1+A2</f><v>1</v></c><c r=\"C2\"><f>LOG10(A2)</f><v>0</v></c></row>"
+                + "<row r=\"3\"><c r=\"B3\"><f>JANUARY2+A3</f><v>1</v></c><c r=\"C3\"><f>LOG10(A3)</f><v>0</v></c></row></sheetData>")));
+            Assert.Equal(new[]
+            {
+                "A1|||1", "B1||SUM(Table1[Col1])+A1|1", "C1||A1&\"x\"|1x",
+                "B2||JANUARY1+A2|1", "C2||t=shared;ref=C2:C3;si=0;LOG10(A2)|0",
+                "B3||JANUARY2+A3|1", "C3||t=shared;si=0;|0",
+            }, names);
 
             var removed = SheetXml(Optimize(excel => excel.RemoveFormula = true));
             Assert.Empty(removed.Descendants(x + "f"));

@@ -11,6 +11,7 @@ namespace OptiOpenXML.OXMLFile.Docx
     internal class DocxShapePicture : EmbedPicture
     {
         private const string Ns = "http://schemas.openxmlformats.org/drawingml/2006/picture";
+        private const string NsGroup = "http://schemas.microsoft.com/office/word/2010/wordprocessingGroup";
 
         private readonly List<IElement> grpSpList = new List<IElement>();
         private readonly IElement blip;
@@ -25,9 +26,10 @@ namespace OptiOpenXML.OXMLFile.Docx
         public DocxShapePicture(XmlRelsFile file, IElement shape)
             : base(file)
         {
-            // Enclosing groups nearest first; Size scales through each one by ext over chExt.
+            // Enclosing Word groups (wgp and the grpSp inside it) nearest first; Size scales
+            // through each one by ext over chExt.
             for (IElement e = shape.Parent; e != null; e = e.Parent)
-                if (e.ElementEquals("grpSp", Ns))
+                if (e.ElementEquals("wgp", NsGroup) || e.ElementEquals("grpSp", NsGroup))
                     grpSpList.Add(e);
 
             // blipFill and blip are taken as present because the parser only builds this type when
@@ -83,7 +85,7 @@ namespace OptiOpenXML.OXMLFile.Docx
                 long cy = long.Parse(ext.GetAttribute("cy"));
                 foreach (var grpSp in grpSpList)
                 {
-                    IElement xfrm      = grpSp.First("grpSpPr", Ns)?
+                    IElement xfrm      = grpSp.First("grpSpPr", NsGroup)?
                         .First("xfrm", "http://schemas.openxmlformats.org/drawingml/2006/main");
                     IElement grpChExt  = xfrm?.First("ext", "http://schemas.openxmlformats.org/drawingml/2006/main");
                     IElement grpChOff  = xfrm?.First("chExt", "http://schemas.openxmlformats.org/drawingml/2006/main");

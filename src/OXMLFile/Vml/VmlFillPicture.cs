@@ -67,7 +67,7 @@ namespace OptiOpenXML.OXMLFile.Vml {
 			// An existing size is kept. Otherwise the tile is set to the original image's size in
 			// inches, e.g. 300 px at 150 gives "2in".
 			if (node.GetAttribute("type") == "tile" && node.GetAttribute("size") == null) {
-				node.SetAttribute("size", string.Format("{0}in,{1}in", orgImgSize.Width / orgResolution.width, orgImgSize.Height / orgResolution.height));
+				node.SetAttribute("size", string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}in,{1}in", orgImgSize.Width / orgResolution.width, orgImgSize.Height / orgResolution.height));
 				// Mark the file as edited only when the attribute was actually written.
 				File.isXmlEdit = true;
 			}

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using XMLEditor;
 
 namespace OptiOpenXML.OXMLFile.Vml {
@@ -66,8 +67,9 @@ namespace OptiOpenXML.OXMLFile.Vml {
 		private static long FromVML(string fvalue, long ifNull) {
 			if (fvalue == null) return ifNull;
 			// An f-suffixed value is in 1/65536 units and is converted to 1/100000 with
-			// truncation, so "32768f" gives 50000.
-			return (long)(double.Parse(fvalue.TrimEnd('f')) * 100000.0 / 65536.0);
+			// truncation, so "32768f" gives 50000; a plain fraction such as "0.5" gives 50000 too.
+			if (!fvalue.EndsWith("f")) return (long)(double.Parse(fvalue, CultureInfo.InvariantCulture) * 100000.0);
+			return (long)(double.Parse(fvalue.TrimEnd('f'), CultureInfo.InvariantCulture) * 100000.0 / 65536.0);
 		}
 
 		/// <summary>

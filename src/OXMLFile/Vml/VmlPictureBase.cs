@@ -2,6 +2,7 @@
 using System;
 using System.Drawing;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Windows.Controls;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -60,7 +61,7 @@ namespace OptiOpenXML.OXMLFile.Vml
 				Match m = re.Match(w);
 				if (m != null && m.Length > 0)
 				{
-					double wNum = double.Parse(m.Groups["num"].Value);
+					double wNum = double.Parse(m.Groups["num"].Value, CultureInfo.InvariantCulture);
 					switch (m.Groups["unit"].Value.ToLower())
 					{
 						case "in":
@@ -89,7 +90,7 @@ namespace OptiOpenXML.OXMLFile.Vml
 		/// Size comes from the parent element's style, then is scaled by each group's size over its
 		/// coordsize. For example width 1000 EMU in a group 20000 wide with coordsize 100 (×100 =
 		/// 10000) gives 2000. Any group that lacks a size or a two-part coordsize makes the whole
-		/// result unknown.
+		/// result unknown, and an axis the element itself leaves unknown stays unknown.
 		/// </summary>
 		public override OXMLSize Size
 		{
@@ -114,13 +115,12 @@ namespace OptiOpenXML.OXMLFile.Vml
 					}
 					long coordWidth = (long)(Int64.Parse(array[0]) * 100);
 					long coordHeight = (long)(Int64.Parse(array[1]) * 100);
-					if (coordWidth != 0)
+					if (coordWidth != 0 && width != Int64.MaxValue)
 					{
-						// The multiplication happens before the division to keep precision, but a
-						// MaxValue width from the element overflows here.
+						// The multiplication happens before the division to keep precision.
 						width = width * (long)gWidth / coordWidth;
 					}
-					if (coordHeight != 0)
+					if (coordHeight != 0 && height != Int64.MaxValue)
 					{
 						height = height * (long)gHeight / coordHeight;
 					}

@@ -59,13 +59,18 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                         break;
                     case '[':
                         {
-                            // すでに進んだ分を出力
-                            AddOp(buff, op);
                             int end = SkipTo(f, i + 1, ']');
-                            // 括弧の間を変換せずに出力
-                            AddToken(buff, f, i, end, false, baseRow, baseCol);
-                            // 次
-                            op = '\0';
+                            // A bracket right after a name, as in Table1[Col1], stays part of that
+                            // token and is written with it.
+                            if (st == Int32.MaxValue)
+                            {
+                                // すでに進んだ分を出力
+                                AddOp(buff, op);
+                                // 括弧の間を変換せずに出力
+                                AddToken(buff, f, i, end, false, baseRow, baseCol);
+                                // 次
+                                op = '\0';
+                            }
                             i = end;
                         }
                         break;
@@ -113,7 +118,8 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                         // すでに進んだ分を出力
                         // opの前が' 'なら待つ
                         if (op != ' ') { AddOp(buff, op); }
-                        AddToken(buff, f, st, i, toR1C1, baseRow, baseCol);
+                        // A token right before '(' is a function name, such as LOG10, never a cell.
+                        AddToken(buff, f, st, i, toR1C1 && f[i] != '(', baseRow, baseCol);
                         st = Int32.MaxValue;
                         op = f[i];
                         i++;
@@ -136,7 +142,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
             // 最後の文を出力
             if (op != ' ')
             {
-                buff.Append(op);
+                AddOp(buff, op);
             }
             AddToken(buff, f, st, i, toR1C1, baseRow, baseCol);
 
@@ -240,7 +246,8 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                     lc = lc * 26 + (f[i] - 'A') + 1;
                     i++;
                 }
-                while (i < f.Length && f[i] >= 'A' && f[i] <= 'Z');
+                // The loop stops once past the limit, before the number can overflow.
+                while (i < f.Length && f[i] >= 'A' && f[i] <= 'Z' && lc <= 16384);
                 // 16384 is the largest column number this method accepts.
                 if (lc > 16384)
                 {
@@ -269,9 +276,9 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                     lr = lr * 10 + (f[i] - '0');
                     i++;
                 }
-                while (i < f.Length && f[i] >= '0' && f[i] <= '9');
-                // 1048576 is the largest row number this method accepts. A long digit run can
-                // overflow int before this check.
+                while (i < f.Length && f[i] >= '0' && f[i] <= '9' && lr <= 1048576);
+                // 1048576 is the largest row number this method accepts; the loop stops once past
+                // it, before the number can overflow.
                 if (lr > 1048576)
                 {
                     // 最大行数を超えていたら不正
@@ -365,7 +372,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                         rc = rc * 26 + (f[i] - 'A') + 1;
                         i++;
                     }
-                    while (i < f.Length && f[i] >= 'A' && f[i] <= 'Z');
+                    while (i < f.Length && f[i] >= 'A' && f[i] <= 'Z' && rc <= 16384);
                     if (rc > 16384)
                     {
                         // 最大列数を超えていたら不正
@@ -391,7 +398,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                         rr = rr * 10 + (f[i] - '0');
                         i++;
                     }
-                    while (i < f.Length && f[i] >= '0' && f[i] <= '9');
+                    while (i < f.Length && f[i] >= '0' && f[i] <= '9' && rr <= 1048576);
                     if (rr > 1048576)
                     {
                         // 最大行数を超えていたら不正

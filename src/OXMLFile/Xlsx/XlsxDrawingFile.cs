@@ -435,6 +435,12 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                     // Restore elem.isRemove to false.
                     for (; sp != null; sp = sp.Parent)
                     {
+                        if (sp.ElementEquals("grpSp", nsSpreadsheetDrawing))
+                        {
+                            // Keeps overwriting while walking up, so the last assignment is the
+                            // outermost group touched by the walk, the one that ends it included.
+                            stCxpGrpSp = sp;
+                        }
                         if (sp.IsRemove)
                         {
                             sp.IsRemove = false;
@@ -442,12 +448,6 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                             {
                                 break;
                             }
-                        }
-                        if (sp.ElementEquals("grpSp", nsSpreadsheetDrawing))
-                        {
-                            // Keeps overwriting while walking up, so the last assignment is the
-                            // outermost group touched by the walk.
-                            stCxpGrpSp = sp;
                         }
                     }
 

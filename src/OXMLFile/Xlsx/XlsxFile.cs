@@ -121,9 +121,8 @@ namespace OptiOpenXML.OXMLFile.Xlsx
 				else
 				{
 					// Without applyBorder the format inherits from the cell style at xfId, so
-					// cellStyleBordered must be filled first; a missing xfId makes int.Parse
-					// throw.
-					string xfId = cellXfs[i].GetAttribute("xfId");
+					// cellStyleBordered must be filled first; a missing xfId is the default 0.
+					string xfId = cellXfs[i].GetAttribute("xfId") ?? "0";
 					borderdCellXfs[i] = cellStyleBordered[int.Parse(xfId)];
 				}
 			}
