@@ -364,9 +364,9 @@ namespace OptiOpenXML
 
             if (options.ImageCommon.reducedColorsEnable)
             {
-                var reduecedPath = mediaFile.FilePath + "[reduced]" + ext;
-                ReducedColors(mediaFile.WorkFormat, mediaFile.workPath, frameIndex, reduecedPath, options.ImageCommon.reducedColorsCount);
-                ReplaceIfSmall(mediaFile, new FileInfo(reduecedPath), new SizeD(96, 96), options.ImageCommon.force, true);
+                var reducedPath = mediaFile.FilePath + "[reduced]" + ext;
+                ReducedColors(mediaFile.WorkFormat, mediaFile.workPath, frameIndex, reducedPath, options.ImageCommon.reducedColorsCount);
+                ReplaceIfSmall(mediaFile, new FileInfo(reducedPath), new SizeD(96, 96), options.ImageCommon.force, true);
             }
             UpdateOpenXmlSrc(mediaFile);
         }
@@ -416,14 +416,14 @@ namespace OptiOpenXML
 
             if (options.ImageCommon.reducedColorsEnable && mediaFile.ImageInfo.FullyOpacity)
             {
-                var reduecedPath = mediaFile.FilePath + "[reduced].png";
-                ReducedColors(FormatType.PNG, mediaFile.workPath, 0, reduecedPath, options.ImageCommon.reducedColorsCount);
+                var reducedPath = mediaFile.FilePath + "[reduced].png";
+                ReducedColors(FormatType.PNG, mediaFile.workPath, 0, reducedPath, options.ImageCommon.reducedColorsCount);
                 // Same two-try pattern as the resize above: compare, optipng in place, compare
                 // again.
-                if (!ReplaceIfSmall(mediaFile, new FileInfo(reduecedPath), new SizeD(96, 96), options.ImageCommon.force, false))
+                if (!ReplaceIfSmall(mediaFile, new FileInfo(reducedPath), new SizeD(96, 96), options.ImageCommon.force, false))
                 {
-                    OptimizePng(reduecedPath, reduecedPath, options.Png.optimizeLevel);
-                    if (ReplaceIfSmall(mediaFile, new FileInfo(reduecedPath), new SizeD(96, 96), options.ImageCommon.force))
+                    OptimizePng(reducedPath, reducedPath, options.Png.optimizeLevel);
+                    if (ReplaceIfSmall(mediaFile, new FileInfo(reducedPath), new SizeD(96, 96), options.ImageCommon.force))
                     {
                         // A kept resized or reduced PNG has been through optipng, so the final
                         // optimize is skipped.
@@ -1051,15 +1051,15 @@ namespace OptiOpenXML
             String tempFile = infile + ".bmp";
             string param1 = String.Format("-i \"{0}\" -o \"{1}\"", infile, tempFile);
             String tempFile2 = outfile + ".bmp";
-            string param1_2, channel;
+            string param2, channel;
             if (fullyOpacity)
             {
-                param1_2 = String.Format(CultureInfo.InvariantCulture, "-c 0 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
+                param2 = String.Format(CultureInfo.InvariantCulture, "-c 0 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
                 channel = "BGR";
             }
             else
             {
-                param1_2 = String.Format(CultureInfo.InvariantCulture, "-c 22 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
+                param2 = String.Format(CultureInfo.InvariantCulture, "-c 22 -q {2:0.0} -i \"{0}\" -o \"{1}\"", tempFile2, outfile, quality / 100.0);
                 channel = "BGRA";
             }
             try
@@ -1075,7 +1075,7 @@ namespace OptiOpenXML
 
                 TrimResizeImageImageMagick(tempFile, null, tempFile2, dstSize, dstSrcRect, null, channel);
 
-                using (BackgroundProcess process = BackgroundProcess.RunWait(JXREncApp, param1_2))
+                using (BackgroundProcess process = BackgroundProcess.RunWait(JXREncApp, param2))
                 {
                     if (process.ExitCode != 0)
                     {
@@ -1461,8 +1461,8 @@ namespace OptiOpenXML
         /// </summary>
         internal static void OptimizePng(String infile, String outfile, Int32 olevel)
         {
-            int olevel1 = olevel % 10;
-            string param = String.Format("-i 0 -strip all -silent -o {0} -out \"{2}\" \"{1}\"", olevel1, infile, outfile);
+            int optipngLevel = olevel % 10;
+            string param = String.Format("-i 0 -strip all -silent -o {0} -out \"{2}\" \"{1}\"", optipngLevel, infile, outfile);
 
             using (BackgroundProcess process = BackgroundProcess.RunWait(optipng, param))
             {

@@ -561,9 +561,9 @@ namespace OptiOpenXML.OXMLFile
         /// relationships that point into embeddings.
         /// </summary>
         protected void ResolvRelationship(Dictionary<string, MediaFile> mediaDic,
-            Dictionary<string, EmbeddingFile> embedFile, Dictionary<string, XmlRelsFile> xmlReslDic)
+            Dictionary<string, EmbeddingFile> embeddingDic, Dictionary<string, XmlRelsFile> xmlRelsDic)
         {
-            foreach (var xmlRels in xmlReslDic.Values)
+            foreach (var xmlRels in xmlRelsDic.Values)
             {
                 foreach (var relationship in xmlRels.Relationships.Values)
                 {
@@ -587,7 +587,7 @@ namespace OptiOpenXML.OXMLFile
                         {
                             EmbeddingFile embed;
                             if (relationship.IsOLEObject &&
-                                embedFile.TryGetValue(relativePath, out embed))
+                                embeddingDic.TryGetValue(relativePath, out embed))
                             {
                                 embed.Relationships.Add(relationship);
                                 foreach(var obj in relationship.objects)
@@ -997,22 +997,22 @@ namespace OptiOpenXML.OXMLFile
             // XML書き込みが必要なファイルに書き込みを行う
             contentTypes.SaveIfEdit();
             docPropsApp.SaveIfEdit();
-            SevenZipCompressor qq = new SevenZipCompressor();
-            qq.ArchiveFormat = OutArchiveFormat.Zip;
-            qq.CompressionMethod = CompressionMethod.Default;
-            qq.CompressionMode = CompressionMode.Create;
-            qq.CompressionLevel = ToCompressionLevel(param.compressionLevel);
-            qq.FileCompressionStarted += delegate (object sender, FileNameEventArgs arg)
+            SevenZipCompressor compressor = new SevenZipCompressor();
+            compressor.ArchiveFormat = OutArchiveFormat.Zip;
+            compressor.CompressionMethod = CompressionMethod.Default;
+            compressor.CompressionMode = CompressionMode.Create;
+            compressor.CompressionLevel = ToCompressionLevel(param.compressionLevel);
+            compressor.FileCompressionStarted += delegate (object sender, FileNameEventArgs arg)
             {
                 callback.NotifyProgress(null, 110, (int)arg.PercentDone);
             };
-            qq.CompressionFinished += delegate(object sender, EventArgs arg)
+            compressor.CompressionFinished += delegate(object sender, EventArgs arg)
             {
                 callback.CompleteProgress(null);
             };
             // The whole of oXmlRoot is packed recursively. thumbDir is its sibling, so thumbnails
             // made during analysis are never packed.
-            qq.CompressDirectory(oXmlRoot, filename, "", "*", true);
+            compressor.CompressDirectory(oXmlRoot, filename, "", "*", true);
         }
 
         /// <summary>

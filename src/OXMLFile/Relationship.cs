@@ -87,8 +87,8 @@ namespace OptiOpenXML.OXMLFile {
               return true;
             }
           }
-          foreach (OLEObject oof in this.objects) {
-            if (!oof.IsRemoved) {
+          foreach (OLEObject oleObject in this.objects) {
+            if (!oleObject.IsRemoved) {
               return true;
             }
           }

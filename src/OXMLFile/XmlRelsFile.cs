@@ -54,9 +54,9 @@ namespace OptiOpenXML.OXMLFile {
           }
         }
       }
-      foreach (var oof in objects) {
-        if (relationships.TryGetValue (oof.rId, out Relationship ship)) {
-          ship.objects.Add (oof);
+      foreach (var oleObject in objects) {
+        if (relationships.TryGetValue (oleObject.rId, out Relationship ship)) {
+          ship.objects.Add (oleObject);
         }
       }
     }

@@ -87,21 +87,21 @@ namespace OptiOpenXML.OXMLFile.Docx
                 {
                     IElement xfrm      = grpSp.First("grpSpPr", NsGroup)?
                         .First("xfrm", "http://schemas.openxmlformats.org/drawingml/2006/main");
-                    IElement grpChExt  = xfrm?.First("ext", "http://schemas.openxmlformats.org/drawingml/2006/main");
-                    IElement grpChOff  = xfrm?.First("chExt", "http://schemas.openxmlformats.org/drawingml/2006/main");
+                    IElement grpExt    = xfrm?.First("ext", "http://schemas.openxmlformats.org/drawingml/2006/main");
+                    IElement grpChExt  = xfrm?.First("chExt", "http://schemas.openxmlformats.org/drawingml/2006/main");
                     // If a group's transform is incomplete, long.MaxValue stands for an unknown
                     // size in both axes.
-                    if (grpChExt is null || grpChOff is null)
+                    if (grpExt is null || grpChExt is null)
                         return new OXMLSize(long.MaxValue, long.MaxValue);
 
-                    long extCx = long.Parse(grpChExt.GetAttribute("cx"));
-                    long extCy = long.Parse(grpChExt.GetAttribute("cy"));
-                    long offCx = long.Parse(grpChOff.GetAttribute("cx"));
-                    long offCy = long.Parse(grpChOff.GetAttribute("cy"));
+                    long extCx = long.Parse(grpExt.GetAttribute("cx"));
+                    long extCy = long.Parse(grpExt.GetAttribute("cy"));
+                    long chExtCx = long.Parse(grpChExt.GetAttribute("cx"));
+                    long chExtCy = long.Parse(grpChExt.GetAttribute("cy"));
                     // Multiply before divide keeps precision; a zero chExt leaves the axis
                     // unchanged.
-                    if (offCx != 0) cx = cx * extCx / offCx;
-                    if (offCy != 0) cy = cy * extCy / offCy;
+                    if (chExtCx != 0) cx = cx * extCx / chExtCx;
+                    if (chExtCy != 0) cy = cy * extCy / chExtCy;
                 }
                 return new OXMLSize(cx, cy);
             }

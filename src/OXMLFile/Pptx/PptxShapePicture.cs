@@ -88,23 +88,23 @@ namespace OptiOpenXML.OXMLFile.Pptx
                 long cy = long.Parse(ext.GetAttribute("cy"));
                 foreach (var grpSp in grpSpList)
                 {
-                    IElement grpPr     = grpSp.First("grpSpPr", Ns)?
+                    IElement xfrm      = grpSp.First("grpSpPr", Ns)?
                         .First("xfrm", "http://schemas.openxmlformats.org/drawingml/2006/main");
-                    IElement grpChExt  = grpPr?.First("ext", "http://schemas.openxmlformats.org/drawingml/2006/main");
-                    IElement grpChOff  = grpPr?.First("chExt", "http://schemas.openxmlformats.org/drawingml/2006/main");
+                    IElement grpExt    = xfrm?.First("ext", "http://schemas.openxmlformats.org/drawingml/2006/main");
+                    IElement grpChExt  = xfrm?.First("chExt", "http://schemas.openxmlformats.org/drawingml/2006/main");
                     // A group without ext or chExt makes the scale unknown; long.MaxValue in both
                     // axes is returned instead of a partial result.
-                    if (grpChExt is null || grpChOff is null)
+                    if (grpExt is null || grpChExt is null)
                         return new OXMLSize(long.MaxValue, long.MaxValue);
 
-                    long extCx = long.Parse(grpChExt.GetAttribute("cx"));
-                    long extCy = long.Parse(grpChExt.GetAttribute("cy"));
-                    long offCx = long.Parse(grpChOff.GetAttribute("cx"));
-                    long offCy = long.Parse(grpChOff.GetAttribute("cy"));
+                    long extCx = long.Parse(grpExt.GetAttribute("cx"));
+                    long extCy = long.Parse(grpExt.GetAttribute("cy"));
+                    long chExtCx = long.Parse(grpChExt.GetAttribute("cx"));
+                    long chExtCy = long.Parse(grpChExt.GetAttribute("cy"));
                     // The multiply runs before the divide to keep precision, and a zero chExt
                     // leaves that axis unscaled instead of dividing by zero.
-                    if (offCx != 0) cx = cx * extCx / offCx;
-                    if (offCy != 0) cy = cy * extCy / offCy;
+                    if (chExtCx != 0) cx = cx * extCx / chExtCx;
+                    if (chExtCy != 0) cy = cy * extCy / chExtCy;
                 }
                 return new OXMLSize(cx, cy);
             }

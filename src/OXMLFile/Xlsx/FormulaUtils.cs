@@ -6,15 +6,15 @@ namespace OptiOpenXML.OXMLFile.Xlsx
 {
     internal class FormulaUtils
     {
-        public static String ToFormulaR1C1(int baseRow, int baseCol, String formua, out bool useOtherSheet)
+        public static String ToFormulaR1C1(int baseRow, int baseCol, String formula, out bool useOtherSheet)
         {
-            return TransformFormula(formua, true, baseRow, baseCol, out useOtherSheet);
+            return TransformFormula(formula, true, baseRow, baseCol, out useOtherSheet);
         }
 
-        public static String OptimizeFormula(String formua)
+        public static String OptimizeFormula(String formula)
         {
             bool tmp;
-            return TransformFormula(formua, false, 0, 0, out tmp);
+            return TransformFormula(formula, false, 0, 0, out tmp);
         }
 
         /// <summary>
@@ -23,12 +23,12 @@ namespace OptiOpenXML.OXMLFile.Xlsx
         /// before '!' are always copied unchanged. Runs of whitespace are dropped or reduced to one
         /// pending operator.
         /// </summary>
-        public static String TransformFormula(String formua, Boolean toR1C1, int baseRow, int baseCol, out bool useOtherSheet)
+        public static String TransformFormula(String formula, Boolean toR1C1, int baseRow, int baseCol, out bool useOtherSheet)
         {
-            StringBuilder buff = new StringBuilder(formua.Length);
+            StringBuilder buff = new StringBuilder(formula.Length);
             useOtherSheet = false;
 
-            char[] f = formua.ToCharArray();
+            char[] f = formula.ToCharArray();
             int i = 0;
             // op holds the separator or operator still waiting to be written. '\0' means none, and
             // ' ' means whitespace or a token character came before it.

@@ -689,10 +689,10 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                 // date.
                 this.isXmlEdit = true;
 
-                var ele2 = xmlEditor.GetFirstElementByName("dimension", OXMLConst.NS_SPREADSHEET);
-                if (ele2 != null)
+                var dimension = xmlEditor.GetFirstElementByName("dimension", OXMLConst.NS_SPREADSHEET);
+                if (dimension != null)
                 {
-                    ele2.IsRemove = true;
+                    dimension.IsRemove = true;
                 }
 
                 IElement ele = xmlEditor.GetFirstElementByName("sheetData", OXMLConst.NS_SPREADSHEET);

@@ -86,8 +86,8 @@ namespace OptiOpenXML.OXMLFile.Xlsx
             {
                 // For a connector, a line without fill is enough to count as invisible, because a
                 // connector has no area fill.
-                var ledFill = spPr?.First("ln", nsDrawingMain)?.First("noFill", nsDrawingMain);
-                if (ledFill != null)
+                var lineNoFill = spPr?.First("ln", nsDrawingMain)?.First("noFill", nsDrawingMain);
+                if (lineNoFill != null)
                 {
                     return true;
                 }
@@ -122,8 +122,8 @@ namespace OptiOpenXML.OXMLFile.Xlsx
                 // carries no text that is not whitespace in any a:t of its txBody.
                 if (spPr?.First("noFill", nsDrawingMain) != null)
                 {
-                    var ledFill = spPr?.First("ln", nsDrawingMain)?.First("noFill", nsDrawingMain);
-                    if (ledFill != null)
+                    var lineNoFill = spPr?.First("ln", nsDrawingMain)?.First("noFill", nsDrawingMain);
+                    if (lineNoFill != null)
                     {
                         var txBody = sp.First("txBody", nsSpreadsheetDrawing);
                         var texts = txBody?.FindDescendants("t", nsDrawingMain) ?? new List<IElement>();
