@@ -253,8 +253,8 @@ namespace OptiOpenXML
             }
 
             var pngPath = Path.Combine(Path.GetDirectoryName(mediaFile.workPath), Path.GetFileNameWithoutExtension(mediaFile.workPath) + ".png");
-            var width = (mediaFile.EmbededInfo.MaxSizeEmu.width * options.ImageCommon.pixelPerInch / 914400);
-            var height = (mediaFile.EmbededInfo.MaxSizeEmu.height * options.ImageCommon.pixelPerInch / 914400);
+            var width = (mediaFile.EmbededInfo.MaxSizeEmu.width * options.ImageCommon.pixelPerInch / OpenXMLFile.emuPerInch);
+            var height = (mediaFile.EmbededInfo.MaxSizeEmu.height * options.ImageCommon.pixelPerInch / OpenXMLFile.emuPerInch);
             if (options.ImageCommon.keepAspectRate)
             {
                 // Same aspect rule as PrepareTrimResize but without capping at the source size,
@@ -542,20 +542,20 @@ namespace OptiOpenXML
             {
                 return null;
             }
-            long clipL = dstImgSrcRect.Left * 100000L / newSize.Width;
-            long clipR = (newSize.Width - dstImgSrcRect.Right) * 100000L / newSize.Width;
-            long clipT = dstImgSrcRect.Top * 100000L / newSize.Height;
-            long clipB = (newSize.Height - dstImgSrcRect.Bottom) * 100000L / newSize.Height;
+            long clipL = dstImgSrcRect.Left * OpenXMLFile.perBase / newSize.Width;
+            long clipR = (newSize.Width - dstImgSrcRect.Right) * OpenXMLFile.perBase / newSize.Width;
+            long clipT = dstImgSrcRect.Top * OpenXMLFile.perBase / newSize.Height;
+            long clipB = (newSize.Height - dstImgSrcRect.Bottom) * OpenXMLFile.perBase / newSize.Height;
             // calcW and calcH are the kept share of the image; the trim must keep a nonzero width
             // and height or the divisions below fail.
-            long calcW = 100000 - clipL - clipR;
-            long calcH = 100000 - clipT - clipB;
+            long calcW = OpenXMLFile.perBase - clipL - clipR;
+            long calcH = OpenXMLFile.perBase - clipT - clipB;
             return new OXMLRect()
             {
-                left = (orgSrcRect.left - clipL) * 100000/ calcW,
-                right = (orgSrcRect.right - clipR) * 100000 / calcW,
-                top = (orgSrcRect.top - clipT) * 100000 / calcH,
-                bottom = (orgSrcRect.bottom - clipB) * 100000 / calcH
+                left = (orgSrcRect.left - clipL) * OpenXMLFile.perBase/ calcW,
+                right = (orgSrcRect.right - clipR) * OpenXMLFile.perBase / calcW,
+                top = (orgSrcRect.top - clipT) * OpenXMLFile.perBase / calcH,
+                bottom = (orgSrcRect.bottom - clipB) * OpenXMLFile.perBase / calcH
             }; 
         }
 
@@ -636,10 +636,10 @@ namespace OptiOpenXML
         /// </summary>
         public static Rectangle CalcImageSrcRect(Int32 imageWidth, Int32 imageHeight, OXMLRect srcRect)
         {
-            Int32 l = (Int32)(imageWidth * srcRect.left / 100000);
-            Int32 r = (Int32)(imageWidth * srcRect.right / 100000);
-            Int32 t = (Int32)(imageHeight * srcRect.top / 100000);
-            Int32 b = (Int32)(imageHeight * srcRect.bottom / 100000);
+            Int32 l = (Int32)(imageWidth * srcRect.left / OpenXMLFile.perBase);
+            Int32 r = (Int32)(imageWidth * srcRect.right / OpenXMLFile.perBase);
+            Int32 t = (Int32)(imageHeight * srcRect.top / OpenXMLFile.perBase);
+            Int32 b = (Int32)(imageHeight * srcRect.bottom / OpenXMLFile.perBase);
 
             Int32 w = imageWidth - l - r;
             Int32 h = imageHeight - t - b;
@@ -664,8 +664,8 @@ namespace OptiOpenXML
                 }
                 else
                 {
-                    var resizeW = Math.Min(mediaFile.ImageInfo.Width, size.width * options.ImageCommon.pixelPerInch / 914400);
-                    var resizeH = Math.Min(mediaFile.ImageInfo.Height, size.height * options.ImageCommon.pixelPerInch / 914400);
+                    var resizeW = Math.Min(mediaFile.ImageInfo.Width, size.width * options.ImageCommon.pixelPerInch / OpenXMLFile.emuPerInch);
+                    var resizeH = Math.Min(mediaFile.ImageInfo.Height, size.height * options.ImageCommon.pixelPerInch / OpenXMLFile.emuPerInch);
                     if (options.ImageCommon.keepAspectRate)
                     {
                         if ((resizeW / mediaFile.ImageInfo.Width) > (resizeH / mediaFile.ImageInfo.Height))
@@ -741,8 +741,8 @@ namespace OptiOpenXML
                 {
                     // A display size in EMU times ppi over 914400 EMU per inch gives pixels, e.g.
                     // 1828800 EMU (2 in) at 150 ppi is 300 px. Math.Min never enlarges the image.
-                    var resizeW = Math.Min(mediaFile.ImageInfo.Width, size.width * options.ImageCommon.pixelPerInch / 914400);
-                    var resizeH = Math.Min(mediaFile.ImageInfo.Height, size.height * options.ImageCommon.pixelPerInch / 914400);
+                    var resizeW = Math.Min(mediaFile.ImageInfo.Width, size.width * options.ImageCommon.pixelPerInch / OpenXMLFile.emuPerInch);
+                    var resizeH = Math.Min(mediaFile.ImageInfo.Height, size.height * options.ImageCommon.pixelPerInch / OpenXMLFile.emuPerInch);
                     if (options.ImageCommon.keepAspectRate)
                     {
                         // The side needing less shrinking is rounded up and the other follows the

@@ -57,7 +57,7 @@ namespace OptiOpenXML.OXMLFile {
       if (size == long.MaxValue) {
         return double.PositiveInfinity;
       }
-      return size * 100000.0 / (100000 - sidePer1 - sidePer2);
+      return size * (double)OpenXMLFile.perBase / (OpenXMLFile.perBase - sidePer1 - sidePer2);
     }
   }
 

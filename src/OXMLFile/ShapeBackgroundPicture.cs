@@ -104,14 +104,14 @@ namespace OptiOpenXML.OXMLFile {
           width = CalcSizeEmu (imgSize.Width, sr.left, sr.right);
           height = CalcSizeEmu (imgSize.Height, sr.top, sr.bottom);
         }
-        width = width / imgResolution.width * 914400;
-        height = height / imgResolution.height * 914400;
+        width = width / imgResolution.width * OpenXMLFile.emuPerInch;
+        height = height / imgResolution.height * OpenXMLFile.emuPerInch;
         string sxStr = tile.GetAttribute ("sx"), syStr = tile.GetAttribute ("sy");
         if (sxStr != null) {
-          width = width * long.Parse(sxStr) / 100000;
+          width = width * long.Parse(sxStr) / OpenXMLFile.perBase;
         }
         if (syStr != null) {
-          height = height * long.Parse(syStr) / 100000;
+          height = height * long.Parse(syStr) / OpenXMLFile.perBase;
         }
         return new SizeD (width, height);
       }
@@ -130,7 +130,7 @@ namespace OptiOpenXML.OXMLFile {
         SizeD orgSizeEmu = CalcNoTrimSizeEmu (orgImgSize, orgResolution, orgSrcRect);
         SizeD newSizeEmu = CalcNoTrimSizeEmu (newImgSize, newResolution, newSrcRect);
         string sxStr = tile.GetAttribute ("sx"), syStr = tile.GetAttribute ("sy");
-        long tileSxPer = 100000, tileSyPer = 100000;
+        long tileSxPer = OpenXMLFile.perBase, tileSyPer = OpenXMLFile.perBase;
         if (sxStr != null) tileSxPer = long.Parse (sxStr);
         if (syStr != null) tileSyPer = long.Parse (syStr);
         // For example, an old size of 914400, a new size of 457200 and sx 100000 give 200000.

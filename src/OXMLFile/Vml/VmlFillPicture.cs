@@ -39,8 +39,8 @@ namespace OptiOpenXML.OXMLFile.Vml {
 				h = imgSize.Height;
 				// 914400 is EMUs per inch, so resolution is taken as pixels per inch: 300 px at
 				// 150 gives 2 in, 1828800 EMU.
-				w = w / imgResolution.width * 914400.0;
-				h = h / imgResolution.height * 914400.0;
+				w = w / imgResolution.width * OpenXMLFile.emuPerInch;
+				h = h / imgResolution.height * OpenXMLFile.emuPerInch;
 				return new SizeD(w, h);
 			} else {
 				// Any other fill type takes the size from this element's Size.

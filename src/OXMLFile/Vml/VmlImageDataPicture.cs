@@ -68,8 +68,8 @@ namespace OptiOpenXML.OXMLFile.Vml {
 			if (fvalue == null) return ifNull;
 			// An f-suffixed value is in 1/65536 units and is converted to 1/100000 with
 			// truncation, so "32768f" gives 50000; a plain fraction such as "0.5" gives 50000 too.
-			if (!fvalue.EndsWith("f")) return (long)(double.Parse(fvalue, CultureInfo.InvariantCulture) * 100000.0);
-			return (long)(double.Parse(fvalue.TrimEnd('f'), CultureInfo.InvariantCulture) * 100000.0 / 65536.0);
+			if (!fvalue.EndsWith("f")) return (long)(double.Parse(fvalue, CultureInfo.InvariantCulture) * OpenXMLFile.perBase);
+			return (long)(double.Parse(fvalue.TrimEnd('f'), CultureInfo.InvariantCulture) * OpenXMLFile.perBase / 65536.0);
 		}
 
 		/// <summary>
@@ -79,7 +79,7 @@ namespace OptiOpenXML.OXMLFile.Vml {
 		private static string ToVML(long crop) {
 			// This is the inverse of FromVML. Integer division truncates, so a round trip can drop
 			// one unit: 33333 gives "21845f", which reads back as 33332.
-			return (crop * 65536 / 100000).ToString() + "f";
+			return (crop * 65536 / OpenXMLFile.perBase).ToString() + "f";
 		}
 	}
 }

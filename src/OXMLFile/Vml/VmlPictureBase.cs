@@ -65,15 +65,15 @@ namespace OptiOpenXML.OXMLFile.Vml
 					switch (m.Groups["unit"].Value.ToLower())
 					{
 						case "in":
-							return (long)(wNum * 914400);
+							return (long)(wNum * OpenXMLFile.emuPerInch);
 						case "cm":
-							return (long)(wNum * 360000);
+							return (long)(wNum * OpenXMLFile.emuPerCm);
 						case "mm":
-							return (long)(wNum * 360000 / 10);
+							return (long)(wNum * OpenXMLFile.emuPerCm / 10);
 						case "pt":
-							return (long)(wNum * 12700);
+							return (long)(wNum * OpenXMLFile.emuPerPt);
 						case "pc":
-							return (long)(wNum * 152400);
+							return (long)(wNum * OpenXMLFile.emuPerPc);
 						case "":
 							return (long)(wNum * 100) /* px */;
 					}

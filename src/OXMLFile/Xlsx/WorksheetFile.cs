@@ -743,12 +743,12 @@ namespace OptiOpenXML.OXMLFile.Xlsx
         /// </summary>
         public static int ParseCol(string r)
         {
-            int c = r[0] - 65 + 1;
+            int c = r[0] - 'A' + 1;
             for (int i = 1; i < r.Length; i++)
             {
                 char ch = r[i];
                 if (ch < 'A') { break; }
-                c = c * 26 + ch - 65 + 1;
+                c = c * 26 + ch - 'A' + 1;
             }
             return c;
         }
@@ -759,13 +759,13 @@ namespace OptiOpenXML.OXMLFile.Xlsx
         /// </summary>
         public static void ParseColRow(string r, out int col, out int row)
         {
-            int c = r[0] - 65 + 1;
+            int c = r[0] - 'A' + 1;
             int i;
             for (i = 1; i < r.Length; i++)
             {
                 char ch = r[i];
                 if (ch < 'A') { break; }
-                c = c * 26 + ch - 65 + 1;
+                c = c * 26 + ch - 'A' + 1;
             }
             col = c;
             row = int.Parse(r.Substring(i));
