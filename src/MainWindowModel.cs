@@ -522,7 +522,7 @@ namespace OptiOpenXML
             lock (this)
             {
                 //ファイルが開いたままなのでフラグを記録しておく
-                DispatcherInvoker.Invoke(new Action(() => OptiState = OptimizeState.End));
+                DispatcherInvoker.Invoke(() => OptiState = OptimizeState.End);
             }
 
             // Only files that returned true are counted. For example, stopping after 2 of 5 files

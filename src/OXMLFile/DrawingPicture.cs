@@ -17,7 +17,7 @@ namespace OptiOpenXML.OXMLFile {
       get { return this.blip.GetAttribute ("embed", "http://schemas.openxmlformats.org/officeDocument/2006/relationships"); }
     }
     public override string LinkId {
-      get { return this.blip.GetAttribute ("link", "http://schemas.openxmlformats.org/officeDocument/2006/relationships") ?? null; }
+      get { return this.blip.GetAttribute ("link", "http://schemas.openxmlformats.org/officeDocument/2006/relationships"); }
     }
     public override OXMLSize Size {
       get { return new OXMLSize (long.MaxValue, long.MaxValue); }

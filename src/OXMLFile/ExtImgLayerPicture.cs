@@ -23,7 +23,7 @@ namespace OptiOpenXML.OXMLFile {
       get { return this.imgLayer.GetAttribute ("embed", "http://schemas.openxmlformats.org/officeDocument/2006/relationships"); }
     }
     public override string LinkId {
-      get { return this.imgLayer.GetAttribute ("link", "http://schemas.openxmlformats.org/officeDocument/2006/relationships") ?? null; }
+      get { return this.imgLayer.GetAttribute ("link", "http://schemas.openxmlformats.org/officeDocument/2006/relationships"); }
     }
     public override OXMLSize Size {
       get { return new OXMLSize (parentPicture.Size); }

@@ -30,7 +30,7 @@ namespace OptiOpenXML.OXMLFile
                 var format = Format;
                 if (format == "TIFF")
                 {
-                    format += "[" + CompressionType.ToString().ToUpper() + "]";
+                    format += "[" + CompressionType.ToUpper() + "]";
                 }
 
                 if (Pages > 1)

@@ -237,7 +237,7 @@ namespace OptiOpenXML.OXMLFile
                         {
                             throw new OptiException(Path.GetFileName(orgFilePath) + "に展開先の外を指すファイルが含まれています。" + arg.FileInfo.FileName);
                         }
-                        callback.NotifyProgress(null, 100, (int)arg.PercentDone);
+                        callback.NotifyProgress(null, 100, arg.PercentDone);
                         ulong packedSize = arg.FileInfo.PackedSize;
                         // An entry that reports a packed size of 0 is recorded with its
                         // uncompressed size instead.
@@ -1004,7 +1004,7 @@ namespace OptiOpenXML.OXMLFile
             compressor.CompressionLevel = ToCompressionLevel(param.compressionLevel);
             compressor.FileCompressionStarted += delegate (object sender, FileNameEventArgs arg)
             {
-                callback.NotifyProgress(null, 110, (int)arg.PercentDone);
+                callback.NotifyProgress(null, 110, arg.PercentDone);
             };
             compressor.CompressionFinished += delegate(object sender, EventArgs arg)
             {

@@ -58,7 +58,7 @@ namespace OptiOpenXML.OXMLFile {
       get { return this.blip.GetAttribute ("embed", "http://schemas.openxmlformats.org/officeDocument/2006/relationships"); }
     }
     public override string LinkId {
-      get { return this.blip.GetAttribute ("link", "http://schemas.openxmlformats.org/officeDocument/2006/relationships") ?? null; }
+      get { return this.blip.GetAttribute ("link", "http://schemas.openxmlformats.org/officeDocument/2006/relationships"); }
     }
     /// <summary>
     /// Scales the shape extent by each group's ext/chExt ratio. For example, cx 1000 in a group

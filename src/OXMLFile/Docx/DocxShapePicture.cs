@@ -69,7 +69,7 @@ namespace OptiOpenXML.OXMLFile.Docx
         public override string rId => blip.GetAttribute("embed",
             "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
         public override string LinkId => blip.GetAttribute("link",
-            "http://schemas.openxmlformats.org/officeDocument/2006/relationships") ?? null;
+            "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
 
         /// <summary>
         /// Scaled by each group's ext divided by chExt. Example: cy 600 with ext cy 300 and chExt

@@ -70,7 +70,7 @@ namespace OptiOpenXML.OXMLFile.Pptx
         public override string rId => blip.GetAttribute("embed",
             "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
         public override string LinkId => blip.GetAttribute("link",
-            "http://schemas.openxmlformats.org/officeDocument/2006/relationships") ?? null;
+            "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
 
         /// <summary>
         /// Displayed size in the shape's own units, scaled through each enclosing group by ext

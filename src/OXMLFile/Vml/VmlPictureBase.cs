@@ -113,16 +113,16 @@ namespace OptiOpenXML.OXMLFile.Vml
 					if (array.Length != 2) {
 						return new OXMLSize(Int64.MaxValue, Int64.MaxValue);
 					}
-					long coordWidth = (long)(Int64.Parse(array[0]) * 100);
-					long coordHeight = (long)(Int64.Parse(array[1]) * 100);
+					long coordWidth = Int64.Parse(array[0]) * 100;
+					long coordHeight = Int64.Parse(array[1]) * 100;
 					if (coordWidth != 0 && width != Int64.MaxValue)
 					{
 						// The multiplication happens before the division to keep precision.
-						width = width * (long)gWidth / coordWidth;
+						width = width * gWidth / coordWidth;
 					}
 					if (coordHeight != 0 && height != Int64.MaxValue)
 					{
-						height = height * (long)gHeight / coordHeight;
+						height = height * gHeight / coordHeight;
 					}
 				}
 				return new OXMLSize(width, height);

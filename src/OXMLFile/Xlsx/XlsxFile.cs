@@ -286,7 +286,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
 
 		private void OptimizeWorksheet(OptiOptions options, ParallelOptions op, L2ProgressCallback callback)
 		{
-			((CancellationToken)op.CancellationToken).ThrowIfCancellationRequested();
+			op.CancellationToken.ThrowIfCancellationRequested();
 			if (WorksheetFile.IsOptimizeWorksheetOption(options))
 			{
 				callback.L2.NotifyProgress("Worksheet", "ワークシートを最適化中...", 1, 0);
@@ -309,7 +309,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
 		}
 		private void OptimizeShapes(OptiOptions options, ParallelOptions op, L2ProgressCallback callback)
 		{
-			((CancellationToken)op.CancellationToken).ThrowIfCancellationRequested();
+			op.CancellationToken.ThrowIfCancellationRequested();
 			if (XlsxDrawingFile.IsOptimizeDrawingOption(options))
 			{
 				callback.L2.NotifyProgress("Shapes", "オートシェイプを最適化中...", 1, 0);

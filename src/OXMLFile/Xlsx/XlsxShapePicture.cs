@@ -84,12 +84,7 @@ namespace OptiOpenXML.OXMLFile.Xlsx
             get
             {
                 // Returns the r:link attribute, or null when the picture is not linked.
-                String link = blip.GetAttribute("link", "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
-                if (link == null)
-                {
-                    return null;
-                }
-                return link;
+                return blip.GetAttribute("link", "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
             }
         }
 
